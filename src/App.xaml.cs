@@ -724,7 +724,7 @@ namespace Branetor
                 // The title is read before and after adding the segment, and a toast appears only
                 // when the segment changed it. For example, 150 minutes shows as "2 hours played",
                 // because the division truncates.
-                var before = Titles.ForGame(segment.UniverseId).title;
+                var before = Titles.ForGame(segment.UniverseId).Title;
                 Playtime.Add(segment);
                 var (earned, minutes) = Titles.ForGame(segment.UniverseId);
                 if (earned is not null && earned != before && Titles.Showing(AppSettings.Current))

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Branetor.Infrastructure;
+using Path = System.Windows.Shapes.Path;
 
 namespace Branetor.Controls;
 

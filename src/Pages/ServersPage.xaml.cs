@@ -160,7 +160,7 @@ namespace Branetor.Pages
             ShowStatus(_servers.Count == 0 ? "Looking for servers…" : null);
             try
             {
-                var page = await ServerFinder.GetPageAsync(_placeId, _cursor, newestFirst: _sort == Sort.Fullest, cts.Token);
+                var page = await ServerFinder.GetPageAsync(_placeId, _cursor, fullestFirst: _sort == Sort.Fullest, cts.Token);
                 // A newer search may have cancelled this one after the page arrived; its results
                 // must not be mixed into the new game's list.
                 if (cts.IsCancellationRequested) return;

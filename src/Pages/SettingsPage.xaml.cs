@@ -81,7 +81,7 @@ public partial class SettingsPage : UserControl
         foreach (var b in Badges.Mine())
             AccountBadges.Children.Add(Spaced(FlexBadge.Role(b, 12.5, !compact)));
         foreach (var e in earned.Take(3))
-            AccountBadges.Children.Add(Spaced(FlexBadge.Title(e.Title, e.Game, 12, !compact)));
+            AccountBadges.Children.Add(Spaced(FlexBadge.Title(e.Title, e.Name, 12, !compact)));
         AccountBadges.Visibility = AccountBadges.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // The first earned title's minutes are used as the ladder position; with no titles, the
@@ -108,9 +108,9 @@ public partial class SettingsPage : UserControl
         // the "top" message.
         var top = earned.Count > 0 ? earned[0] : default;
         ProgressText.Text = next is null
-            ? $"You've reached the top: {top.Title?.Name} in {top.Game}."
+            ? $"You've reached the top: {top.Title?.Name} in {top.Name}."
             : earned.Count > 0
-                ? $"Best: {top.Title!.Name} in {top.Game} ({(int)(top.Minutes / 60)}h). {next.Name} at {next.Hours}h: {Playtime.Hours(next.Hours * 60 - minutes)} to go."
+                ? $"Best: {top.Title!.Name} in {top.Name} ({(int)(top.Minutes / 60)}h). {next.Name} at {next.Hours}h: {Playtime.Hours(next.Hours * 60 - minutes)} to go."
                 : $"Play any game for 20 hours to earn your first title ({Playtime.Hours(20 * 60 - minutes)} to go in your most played).";
     }
 

@@ -127,11 +127,11 @@ public static class ShareCard
             // row stays within the left column.
             foreach (SoulBadge badge in Showcase.Badges().Take(2))
             {
-                header.Children.Add(Badge(FlexBadge.Role(badge, 10.5, interactive: false)));
+                header.Children.Add(Badge(FlexBadge.Role(badge, 10.5, animate: false)));
             }
             if (Showcase.Title() is { } title)
             {
-                header.Children.Add(Badge(FlexBadge.Title(title.Item1, null, 10.5, interactive: false)));
+                header.Children.Add(Badge(FlexBadge.Title(title.Item1, null, 10.5, animate: false)));
             }
         }
         left.Children.Add(header);

@@ -190,7 +190,7 @@ public sealed class ShowcaseWindow : Window
         foreach (Achievement achievement in unlocked)
         {
             bool chosen = _picked.Contains(achievement.Id);
-            FrameworkElement tile = FlexBadge.Achievement(achievement, 11.5, interactive: false);
+            FrameworkElement tile = FlexBadge.Achievement(achievement, 11.5, animate: false);
             tile.Margin = new Thickness(4);
             tile.Opacity = chosen ? 1 : 0.45;
             tile.Cursor = Cursors.Hand;

@@ -39,7 +39,7 @@ public sealed class ThemeMakerWindow : Window
 
     public ThemeMakerWindow()
     {
-        Ui.Prepare(this, "Theme maker");
+        Ui.Prepare(this, "Theme maker", 760);
 
         // Edit a copy of what the user already has, so opening this page and
         // closing it with the cross cannot quietly change their theme.

@@ -153,11 +153,11 @@ public static class WrappedCard
             // At most two badges, so the row stays short beside the title.
             foreach (var badge in Showcase.Badges().Take(2))
             {
-                roles.Children.Add(Spaced(FlexBadge.Role(badge, 11, strong: false)));
+                roles.Children.Add(Spaced(FlexBadge.Role(badge, 11, animate: false)));
             }
             if (Showcase.Title() is (var title, var titleBanner))
             {
-                roles.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, strong: false)));
+                roles.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false)));
             }
             if (roles.Children.Count > 0) stack.Children.Add(roles);
         }
@@ -240,13 +240,13 @@ public static class WrappedCard
             var row = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
             foreach (var (title, titleBanner) in w.TitlesEarned.Take(3))
             {
-                row.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, strong: false), bottom: 6));
+                row.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false), bottom: 6));
             }
             // The rarest achievements come first, limited to four, so the row shows the most
             // notable ones.
             foreach (var achievement in w.AchievementsUnlocked.OrderByDescending(a => a.Rarity).Take(4))
             {
-                row.Children.Add(Spaced(FlexBadge.Achievement(achievement, 11, strong: false), bottom: 6));
+                row.Children.Add(Spaced(FlexBadge.Achievement(achievement, 11, animate: false), bottom: 6));
             }
             earned.Children.Add(row);
             stack.Children.Add(Panel(earned, top: 14));

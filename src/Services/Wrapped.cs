@@ -1,47 +1,6 @@
 namespace Branetor.Services;
 
 /// <summary>
-/// A play period to summarise.
-/// </summary>
-public class WrappedPeriod(string label, DateTime from, DateTime to, bool isYear)
-{
-    public string Label { get; } = label;
-    public DateTime From { get; } = from;
-    public DateTime To { get; } = to;
-    public bool IsYear { get; } = isYear;
-
-    /// <summary>
-    /// From is always the 1st, so stepping back 10 days lands in the previous month, which Month
-    /// then snaps to its 1st. For example, 1 March minus 10 days is 19 February, giving February.
-    /// </summary>
-    public WrappedPeriod Previous() => IsYear
-        ? Wrapped.Year(From.Year - 1)
-        : Wrapped.Month(From.AddDays(-10));
-}
-
-/// <summary>
-/// Everything Wrapped shows for one period.
-/// </summary>
-public class WrappedStats
-{
-    public WrappedPeriod Period { get; set; } = null!;
-    public double TotalMinutes { get; set; }
-    public double PreviousMinutes { get; set; }
-    public int DaysPlayed { get; set; }
-    public int DaysInPeriod { get; set; }
-    public int Games { get; set; }
-    public int NewGames { get; set; }
-    public List<GameTime> TopGames { get; set; } = [];
-    public double LongestSittingMinutes { get; set; }
-    public string? LongestSittingGame { get; set; }
-    public DayOfWeek? FavouriteDay { get; set; }
-    public string Vibe { get; set; } = "";
-    public string VibeLine { get; set; } = "";
-    public List<(PlayTitle Title, string Game)> TitlesEarned { get; set; } = [];
-    public int AchievementsUnlocked { get; set; }
-}
-
-/// <summary>
 /// Spotify-Wrapped-style recap of play time, built from the local playtime
 /// log. Entirely local — nothing leaves the computer.
 /// </summary>
@@ -195,7 +154,7 @@ public static class Wrapped
             ToastWindow.Show("Branetor Wrapped",
                 $"Your {period.From:MMMM} Wrapped is ready",
                 $"{Playtime.Hours(stats.TotalMinutes)} played · Sessions → Wrapped",
-                iconGlyph: "\uE734");
+                icon: "\uE734");
         }
         catch (Exception ex)
         {

@@ -86,7 +86,7 @@ public static class ThemeMaker
         return new ThemePreset(
             Id: Id,
             Name: string.IsNullOrWhiteSpace(d.Name) ? "My theme" : d.Name.Trim(),
-            Vibe: "Made in the theme maker",
+            Description: "Made in the theme maker",
             Background: background,
             Surface: surface,
             SurfaceHover: Mix(surface, text, 0.07),

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using Branetor.Services;
 using Branetor.Settings;
 using Accent = System.Windows.Media.Color;
 
