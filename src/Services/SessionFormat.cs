@@ -37,7 +37,7 @@ public static class SessionFormat
         var earlier = history.Skip(1).ToList();
         var cpu = last.AvgCpu - earlier.Average(s => s.AvgCpu);
         var ram = last.AvgRamMb - earlier.Average(s => s.AvgRamMb);
-        return $"CPU {Change(cpu, "%")} and RAM {Change(ram, " MB")} than your average of {earlier.Count} earlier session{(earlier.Count == 1 ? "" : "s")}.";
+        return $"CPU {Change(cpu, "%")}, RAM {Change(ram, " MB")}, against your average of {earlier.Count} earlier session{(earlier.Count == 1 ? "" : "s")}.";
 
         static string Change(double delta, string unit) =>
             Math.Abs(delta) < 0.5 ? "about the same" : $"{Math.Abs(delta):0}{unit} {(delta < 0 ? "lower" : "higher")}";
