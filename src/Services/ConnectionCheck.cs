@@ -77,7 +77,7 @@ public static class ConnectionCheck
     /// average, or over 50 ms of jitter. Okay: any loss, over 80 ms, or over 20 ms of jitter.
     /// Good otherwise.
     /// </summary>
-    public static string Judge(double? averageMs, double? jitterMs, double lossPercent)
+    private static string Judge(double? averageMs, double? jitterMs, double lossPercent)
     {
         if (averageMs is not double average) return "Unreachable";
         var jitter = jitterMs ?? 0;
