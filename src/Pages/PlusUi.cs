@@ -299,6 +299,8 @@ internal static class PlusUi
         // Changes may arrive off the UI thread, so the rebuild is marshalled through the card's
         // dispatcher. The handler is never removed, so it lives as long as Plus does.
         Plus.Changed += () => card.Dispatcher.InvokeAsync(() => Build(Plus.Status()));
+        // Signing in or out changes what the card offers, and the new account's Plus is asked for.
+        RobloxAccount.Changed += () => card.Dispatcher.InvokeAsync(async () => Build(await Plus.RefreshAsync()));
         return card;
     }
 

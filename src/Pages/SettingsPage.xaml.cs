@@ -273,6 +273,11 @@ public partial class SettingsPage : UserControl
         RobloxAccount.SignOut();
     }
 
+    private void Showcase_Click(object sender, RoutedEventArgs e)
+    {
+        if (new ShowcaseWindow { Owner = Window.GetWindow(this) }.ShowDialog() == true) RefreshAccount();
+    }
+
     // ── Appearance ──────────────────────────────────────────────
 
     private void Flexes_Click(object sender, RoutedEventArgs e) => RefreshAccount();
@@ -401,6 +406,12 @@ public partial class SettingsPage : UserControl
         if (!CustomHexBox.IsKeyboardFocused) CustomHexBox.Text = settings.CustomAccent;
         ThemeManager.Apply(ThemePresets.Get("custom")!);
         RefreshThemeList();
+    }
+
+    // Only the player's own typing: text set from code arrives while the box isn't focused.
+    private void CustomHex_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        if (CustomHexBox.IsKeyboardFocused) SetCustomAccent(CustomHexBox.Text);
     }
 
     private void CustomLight_Click(object sender, RoutedEventArgs e)
