@@ -37,6 +37,7 @@ public class CoreTests
     [Fact]
     public void StreakDailyLimitAndBreakReminderCountOnce()
     {
+        File.WriteAllText(Path.Combine(Settings.AppSettings.DataFolder, "playtime.json"), "[]");
         var today = DateTime.Today;
         foreach (var day in new[] { -1, -2, -4 })
             Playtime.Add(new PlaySegment { UniverseId = 42, Name = "Streak game", Start = today.AddDays(day).AddHours(12), Minutes = 30 });
