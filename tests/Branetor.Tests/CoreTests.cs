@@ -37,6 +37,7 @@ public class CoreTests
     [Fact]
     public void StreakDailyLimitAndBreakReminderCountOnce()
     {
+        Directory.CreateDirectory(Settings.AppSettings.DataFolder);
         File.WriteAllText(Path.Combine(Settings.AppSettings.DataFolder, "playtime.json"), "[]");
         var today = DateTime.Today;
         foreach (var day in new[] { -1, -2, -4 })
