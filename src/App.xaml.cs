@@ -442,7 +442,7 @@ namespace Branetor
                 if (launchedPid is { } sessionPid) _ = BackgroundSaver.RunAsync(sessionPid, stop.Token);
                 _ = AntiAfk.RunAsync(stop.Token);
                 if (launchedPid is { } overlayPid) _ = OverlaySession.RunAsync(overlayPid, () => tracker.Current?.ServerIp, stop.Token);
-                if (Hotkey.Parse(saved.OverlayHotkey) is { } oh)
+                if (saved.OverlayEnabled && Hotkey.Parse(saved.OverlayHotkey) is { } oh)
                     overlayHotkey = GlobalHotkey.TryRegister(oh, OverlaySession.Toggle);
                 var record = await SessionMonitor.RunAsync(asked, launchedPid);
 

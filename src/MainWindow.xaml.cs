@@ -43,6 +43,8 @@ public partial class MainWindow : Window
         };
         Closed += (_, _) =>
         {
+            // The pages' switches write AppSettings through their bindings; this keeps them.
+            AppSettings.Save();
             AppSettings.Current.PropertyChanged -= OnSettingChanged;
             _installWatch?.Stop();
         };
