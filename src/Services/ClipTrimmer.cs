@@ -9,18 +9,18 @@ namespace Branetor.Services;
 /// </summary>
 public static class ClipTrimmer
 {
-    /// <summary>Discord's upload limit without Nitro.</summary>
-    public const long DiscordLimit = 10L * 1024 * 1024;
+    /// <summary>Discord's upload limit without Nitro, 10 MB.</summary>
+    public const long DiscordLimit = 10_000_000;
 
-    /// <summary>What a Discord cut aims for: below the limit, since the encoder's sizes are only close.</summary>
-    private const long DiscordTarget = 9L * 1024 * 1024;
+    /// <summary>What a Discord cut aims for: well below the limit, since the encoder's sizes are only close.</summary>
+    private const long DiscordTarget = 8_500_000;
 
     private const int AudioKbps = 96;
 
     /// <summary>
     /// Re-encodes <paramref name="start"/> to <paramref name="end"/> of the clip, cut on the exact
     /// frame. For Discord the bitrate is worked out from the length so the file fits under
-    /// 10 MB (smaller than 720p when the bitrate is low); a try that still comes out too big is
+    /// 10 MB (and no taller than 720p when the bitrate is low); a try that still comes out too big is
     /// made again smaller. Progress runs 0–100. Returns the new file's path.
     /// </summary>
     public static async Task<string> TrimAsync(string path, TimeSpan start, TimeSpan end, bool forDiscord,
@@ -67,7 +67,7 @@ public static class ClipTrimmer
     {
         var c = CultureInfo.InvariantCulture;
         var video = videoKbps is { } kbps
-            ? $"-c:v libx264 -preset veryfast -b:v {kbps}k -maxrate {kbps}k -bufsize {kbps * 2}k" + (kbps < 2500 ? " -vf \"scale=-2:'min(720,ih)'\"" : "")
+            ? $"-c:v libx264 -preset veryfast -b:v {kbps}k -maxrate {kbps}k -bufsize {kbps}k" + (kbps < 2500 ? " -vf \"scale=-2:'min(720,ih)'\"" : "")
             : "-c:v libx264 -preset veryfast -crf 20";
         var audio = videoKbps is null ? "-c:a aac -b:a 160k" : $"-c:a aac -b:a {AudioKbps}k";
         return $"-hide_banner -loglevel error -nostats -progress pipe:1 -y -ss {start.TotalSeconds.ToString("0.###", c)} -i \"{input}\" " +

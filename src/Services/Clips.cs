@@ -98,10 +98,9 @@ public static partial class Clips
             .Select(f =>
             {
                 var tag = tags.GetValueOrDefault(f.Name);
-                var name = string.IsNullOrWhiteSpace(tag?.Name) ? NameFromFile(f.Name) : tag.Name;
-                return (File: f, Key: tag?.UniverseId > 0 ? "#" + tag.UniverseId : name, Name: name);
+                return (File: f, Name: string.IsNullOrWhiteSpace(tag?.Name) ? NameFromFile(f.Name) : tag.Name);
             })
-            .GroupBy(c => c.Key)
+            .GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase)
             .Select(g => new ClipGroup(g.First().Name, g.Select(c => c.File).ToList()))
             .ToList();
     }

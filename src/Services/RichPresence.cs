@@ -14,7 +14,7 @@ public static class RichPresence
     /// <summary>
     /// The Discord application the presence shows under.
     /// </summary>
-    private const string ApplicationId = "YOUR_DISCORD_APPLICATION_ID";
+    private const string ApplicationId = AppInfo.DiscordAppId;
 
     /// <summary>
     /// True when a Discord application ID is set.
