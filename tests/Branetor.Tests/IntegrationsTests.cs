@@ -24,33 +24,48 @@ public class IntegrationsTests
         var tracker = new ActivityTracker();
         var settings = new AppSettings { DiscordShowAccount = false, DiscordShowJoinButton = true };
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        var run = RichPresence.RunAsync(settings, tracker, stop.Token, prefix);
+        // Roblox's games API answers here, not from the internet.
+        var http = RobloxDeployment.Http;
+        RobloxDeployment.Http = new HttpClient(new Answer(request => request.RequestUri!.Host == "games.roblox.com"
+            ? new HttpResponseMessage { Content = new StringContent("""{"data":[{"name":"Adopt Me!","rootPlaceId":920587237}]}""") }
+            : new HttpResponseMessage(System.Net.HttpStatusCode.NotFound)));
+        try
+        {
+            var run = RichPresence.RunAsync(settings, tracker, stop.Token, prefix);
 
-        Raise(tracker, Game);
-        await discord.WaitForConnectionAsync(stop.Token);
-        var (op, hello) = await ReadFrame(discord, stop.Token);
-        Assert.Equal(0, op);
-        Assert.Equal(1, (int)hello!["v"]!);
-        await WriteFrame(discord, 1, new JsonObject { ["cmd"] = "DISPATCH", ["evt"] = "READY" }, stop.Token);
+            Raise(tracker, Game);
+            await discord.WaitForConnectionAsync(stop.Token);
+            var (op, hello) = await ReadFrame(discord, stop.Token);
+            Assert.Equal(0, op);
+            Assert.Equal(1, (int)hello!["v"]!);
+            await WriteFrame(discord, 1, new JsonObject { ["cmd"] = "DISPATCH", ["evt"] = "READY" }, stop.Token);
 
-        var joined = await NextActivity(discord, stop.Token);
-        Assert.NotNull(joined);
-        Assert.Equal(0, (int)joined["type"]!);
-        Assert.False(string.IsNullOrEmpty((string?)joined["details"]));
-        Assert.Equal(new DateTimeOffset(Game.Joined).ToUnixTimeSeconds(), (long)joined["timestamps"]!["start"]!);
-        var links = joined["buttons"]!.AsArray().Select(b => (string)b!["url"]!).ToList();
-        Assert.Contains(Game.ServerLink, links);
-        Assert.Contains($"https://www.roblox.com/games/{Game.PlaceId}", links);
+            var joined = await NextActivity(discord, stop.Token);
+            Assert.NotNull(joined);
+            Assert.Equal(0, (int)joined["type"]!);
+            Assert.Equal("Adopt Me!", (string?)joined["details"]);
+            Assert.Equal(new DateTimeOffset(Game.Joined).ToUnixTimeSeconds(), (long)joined["timestamps"]!["start"]!);
+            var links = joined["buttons"]!.AsArray().Select(b => (string)b!["url"]!).ToList();
+            Assert.Contains(Game.ServerLink, links);
+            Assert.Contains($"https://www.roblox.com/games/{Game.PlaceId}", links);
 
-        Raise(tracker, null);
-        Assert.Null(await NextActivity(discord, stop.Token));
+            Raise(tracker, null);
+            Assert.Null(await NextActivity(discord, stop.Token));
 
-        // Turning it off clears the profile once more on the way out.
-        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var closing = NextActivity(discord, wait.Token);
-        stop.Cancel();
-        await run;
-        Assert.Null(await closing);
+            // Turning it off clears the profile once more on the way out.
+            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var closing = NextActivity(discord, wait.Token);
+            stop.Cancel();
+            await run;
+            Assert.Null(await closing);
+        }
+        finally { RobloxDeployment.Http = http; }
+    }
+
+    private sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(answer(request));
     }
 
     [Fact]
