@@ -64,8 +64,17 @@ public static class Bootstrapper
 
         var s = SettingsFor(studio ? "" : link, settings);
         // Old folders go only when nothing could be running from them or being installed into them.
-        if (s.RemoveOldVersions && !Installer.IsBusy && (studio || MultiInstance.RobloxWindows() == 0))
+        // AutoCleanWeekly tidies them once a week even with RemoveOldVersions off.
+        var weekly = s.AutoCleanWeekly && DateTime.Now - AppSettings.Current.LastAutoClean > TimeSpan.FromDays(7);
+        if ((s.RemoveOldVersions || weekly) && !Installer.IsBusy && (studio || MultiInstance.RobloxWindows() == 0))
+        {
             Installer.RemoveOtherVersions(version, product);
+            if (weekly)
+            {
+                AppSettings.Current.LastAutoClean = DateTime.Now;
+                AppSettings.Save();
+            }
+        }
 
         var exe = Path.Combine(folder, product.Exe);
         if (!studio)
