@@ -225,7 +225,7 @@ internal static class PlusUi
             // Free user, or one we can't confirm.
             var row = new DockPanel();
             var get = Ui.Primary("Get Plus");
-            get.Click += (_, _) => Open("https://plus.example/#plus");
+            get.Click += (_, _) => Open(Plus.Site);
             var catalog = Ui.Ghost("What you get");
             catalog.Margin = new Thickness(0, 0, 8, 0);
             catalog.Click += (_, _) => ShowUpsell(card);

@@ -92,7 +92,7 @@ internal sealed class PlusWindow : Window
         };
 
         var buy = Ui.Primary("Get Plus");
-        buy.Click += (_, _) => PlusUi.Open("https://app-site.example/#plus");
+        buy.Click += (_, _) => PlusUi.Open(Plus.Site);
 
         body.Children.Add(Ui.Buttons(later, already, buy));
         Content = body;

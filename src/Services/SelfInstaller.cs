@@ -125,6 +125,7 @@ public static class SelfInstaller
         {
             ProtocolHandler.Unregister();
             ProtocolHandler.UnregisterStudio();
+            SystemTweaks.RemoveAll();
         }
         catch (Exception ex)
         {
