@@ -377,6 +377,7 @@ public sealed class CrosshairWindow : Window
             {
                 Crosshair.Install(_d, forLock, forCursor);
             }
+            Achievements.Unlock("designer");
             DialogResult = true;
         }
         catch (Exception ex)

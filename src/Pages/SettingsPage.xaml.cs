@@ -43,6 +43,7 @@ public partial class SettingsPage : UserControl
         // Dispatcher.
         RobloxAccount.Changed += () => Dispatcher.InvokeAsync(() => { RefreshAccount(); RefreshThemeList(); });
         Playtime.Changed += () => Dispatcher.InvokeAsync(() => RefreshAccount());
+        Achievements.Unlocked += _ => Dispatcher.InvokeAsync(() => RefreshAchievements());
         AboutRow.Title = "Branetor " + AppInfo.Version;
         AboutRow.Description = "A clean Roblox launcher. Built on .NET " + Environment.Version.ToString(2) + ".";
         _loading = false;
@@ -52,6 +53,7 @@ public partial class SettingsPage : UserControl
 
     private void RefreshAccount()
     {
+        RefreshAchievements();
         var account = RobloxAccount.Current;
         SignedOutPanel.Visibility = account is null ? Visibility.Visible : Visibility.Collapsed;
         SignedInPanel.Visibility = account is null ? Visibility.Collapsed : Visibility.Visible;
@@ -112,6 +114,26 @@ public partial class SettingsPage : UserControl
             : earned.Count > 0
                 ? $"Best: {top.Title!.Name} in {top.Name} ({(int)(top.Minutes / 60)}h). {next.Name} at {next.Hours}h: {Playtime.Hours(next.Hours * 60 - minutes)} to go."
                 : $"Play any game for 20 hours to earn your first title ({Playtime.Hours(20 * 60 - minutes)} to go in your most played).";
+    }
+
+    // Every achievement: its icon (a silhouette while locked), its name, and the day it was earned
+    // or how far along it is.
+    private void RefreshAchievements()
+    {
+        var (got, total) = Achievements.Count();
+        AchievementsHeader.Text = $"Achievements · {got} of {total}";
+        AchievementsPanel.Children.Clear();
+        foreach (var s in Achievements.Status())
+        {
+            var text = new StackPanel { Margin = new Thickness(8, 0, 0, 0) };
+            text.Children.Add(Ui.Label(s.Achievement.Name, 0));
+            text.Children.Add(Ui.Muted(s.Unlocked ? (s.When is { } when ? $"{when:d MMM yyyy}" : "Unlocked")
+                : $"{s.Fraction * 100:0}%", 2));
+            var tile = new DockPanel { Width = 190, ToolTip = s.Achievement.Description };
+            tile.Children.Add(FlexBadge.AchievementIcon(s.Achievement, s.Unlocked, 32));
+            tile.Children.Add(text);
+            AchievementsPanel.Children.Add(Spaced(tile));
+        }
     }
 
     private static FrameworkElement Spaced(FrameworkElement badge)
