@@ -70,6 +70,13 @@ public partial class MainWindow : Window
         item.IsChecked = true;
     }
 
+    /// <summary>Opens the Servers page on <paramref name="game"/>'s public servers.</summary>
+    public void ShowServers(RecentGame game)
+    {
+        NavigateTo("servers");
+        if (_pages.GetValueOrDefault("servers") is ServersPage servers) servers.Load(game);
+    }
+
     private void Nav_Checked(object sender, RoutedEventArgs e)
     {
         if (sender is not NavItem { Tag: string key }) return;

@@ -5,11 +5,12 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Branetor.Services;
+using Branetor.Settings;
 
 namespace Branetor.Pages;
 
 /// <summary>
-/// The first page: Play, Roblox's status, the play streak, the game being played with Roblox's
+/// The first page: a greeting, Play, Roblox's status, the play streak, the game being played with Roblox's
 /// live load, and the pinned and recent games to launch again, each with its private note.
 /// </summary>
 public partial class HomePage : UserControl
@@ -38,7 +39,9 @@ public partial class HomePage : UserControl
             ServerList.Changed += OnServersChanged;
             Playtime.Changed += OnPlaytimeChanged;
             App.CurrentGameChanged += OnCurrentGameChanged;
+            RobloxAccount.Changed += OnAccountChanged;
 
+            ShowGreeting();
             ShowStatus();
             ShowStreak();
             ShowCurrentGame();
@@ -56,6 +59,7 @@ public partial class HomePage : UserControl
             ServerList.Changed -= OnServersChanged;
             Playtime.Changed -= OnPlaytimeChanged;
             App.CurrentGameChanged -= OnCurrentGameChanged;
+            RobloxAccount.Changed -= OnAccountChanged;
 
             _liveTimer.Stop();
             foreach (var box in _noteBoxes) SaveNote(box);
@@ -71,6 +75,7 @@ public partial class HomePage : UserControl
     private void OnServersChanged() => Dispatcher.InvokeAsync(RefreshRejoin);
     private void OnPlaytimeChanged() => Dispatcher.InvokeAsync(ShowStreak);
     private void OnCurrentGameChanged() => Dispatcher.InvokeAsync(ShowCurrentGame);
+    private void OnAccountChanged() => Dispatcher.InvokeAsync(ShowGreeting);
 
     private void Play_Click(object sender, RoutedEventArgs e) => Launch("");
 
@@ -80,6 +85,9 @@ public partial class HomePage : UserControl
         if (Window.GetWindow(this) is MainWindow main) main.LaunchRoblox(link);
         else App.LaunchFromAnywhere(link);
     }
+
+    /// <summary>Greets the signed-in account, else the saved or Windows name.</summary>
+    private void ShowGreeting() => GreetingText.Text = UserIdentity.Greeting(AppSettings.Current);
 
     private void ShowStatus() => StatusText.Text = _main?.RobloxStatus ?? "";
 
@@ -115,7 +123,7 @@ public partial class HomePage : UserControl
         ShowCurrentGame();
     }
 
-    /// <summary>The card shows while Roblox runs or a game is known; the live line only while Roblox runs.</summary>
+    /// <summary>The card shows while Roblox runs or a game is known; the live line, with how long Roblox has run, only while it runs.</summary>
     private void ShowCurrentGame()
     {
         var game = App.CurrentGame;
@@ -134,7 +142,8 @@ public partial class HomePage : UserControl
 
         LiveText.Visibility = _live is null ? Visibility.Collapsed : Visibility.Visible;
         if (_live is { } live)
-            LiveText.Text = $"CPU {live.Cpu:0}%  ·  RAM {live.RamMb:#,0} MB" + (live.Gpu is { } gpu ? $"  ·  GPU {gpu:0}%" : "");
+            LiveText.Text = $"CPU {live.Cpu:0}%  ·  RAM {live.RamMb:#,0} MB" + (live.Gpu is { } gpu ? $"  ·  GPU {gpu:0}%" : "")
+                + "  ·  running for " + SessionFormat.Duration((DateTime.Now - live.StartedAt).TotalMinutes);
     }
 
     // ---- Games -------------------------------------------------------
@@ -195,6 +204,20 @@ public partial class HomePage : UserControl
             if (!Favorites.Toggle(game) && !pinned) meta.Text = "You can pin up to 12 games";
         };
         actions.Children.Add(pin);
+        IconButton("\uE774", "Servers").Click += (_, _) => _main?.ShowServers(game);
+        IconButton("\uE7F4", "Desktop shortcut").Click += async (_, _) =>
+        {
+            try
+            {
+                await GameShortcuts.CreateOnDesktopAsync(game);
+                ToastWindow.Show("Shortcut added", game.Name, "Double-click it on your desktop to play", game.Icon);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn($"Game shortcut failed: {ex.Message}");
+                meta.Text = "Couldn't add the shortcut: " + ex.Message;
+            }
+        };
         var play = new Button { Style = (Style)FindResource("PrimaryButton"), Content = "Play", Padding = new Thickness(16, 6, 16, 6) };
         play.Click += (_, _) => Launch(game.LaunchLink);
         actions.Children.Add(play);
@@ -208,6 +231,20 @@ public partial class HomePage : UserControl
             Margin = new Thickness(0, 0, 0, 10),
             Child = grid,
         };
+
+        Button IconButton(string glyph, string tip)
+        {
+            var button = new Button
+            {
+                Style = (Style)FindResource("GhostButton"),
+                Padding = new Thickness(9, 6, 9, 6),
+                Margin = new Thickness(0, 0, 8, 0),
+                ToolTip = tip,
+                Content = new TextBlock { Text = glyph, Style = (Style)FindResource("Icon"), FontSize = 13 },
+            };
+            actions.Children.Add(button);
+            return button;
+        }
     }
 
     /// <summary>The game's private note, saved when the box loses focus; a hint shows while it is empty.</summary>
