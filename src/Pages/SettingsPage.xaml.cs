@@ -203,7 +203,7 @@ public partial class SettingsPage : UserControl
         if (_pending is null) return;
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.roblox.com/my/avatar")
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PendingVerification.AvatarEditorUrl)
             { UseShellExecute = true });
         }
         catch (Exception ex)
