@@ -32,5 +32,7 @@ public partial class CompactWindow : Window
 
     private void Play_Click(object sender, RoutedEventArgs e) => App.LaunchFromAnywhere("");
 
-    private void Full_Click(object sender, RoutedEventArgs e) => App.SwitchToFull();
+    // A page is named so ShowMainWindow opens the full window instead of focusing this compact one,
+    // which SwitchToFull then closes.
+    private void Full_Click(object sender, RoutedEventArgs e) => App.SwitchToFull("home");
 }
