@@ -525,10 +525,10 @@ namespace Branetor
                 prompt.ShowDialog();
                 if (prompt.Rejoin)
                 {
-                    // Returning skips FinishOrCarryOn here. The launch path calls it again once
-                    // its window closes, or the new watch keeps the app alive.
+                    // FinishOrCarryOn below keeps the app alive for the window that shows the
+                    // launch, so a failed rejoin still ends when that window closes; a started
+                    // watch keeps it alive on its own.
                     LaunchFromAnywhere(lastGame.ServerLink);
-                    return;
                 }
             }
 
