@@ -66,7 +66,10 @@ public static class Bootstrapper
         // Old folders go only when nothing could be running from them or being installed into them.
         // AutoCleanWeekly tidies them once a week even with RemoveOldVersions off.
         var weekly = s.AutoCleanWeekly && DateTime.Now - AppSettings.Current.LastAutoClean > TimeSpan.FromDays(7);
-        if ((s.RemoveOldVersions || weekly) && !Installer.IsBusy && (studio || MultiInstance.RobloxWindows() == 0))
+        // Player windows for the player's folders, an open Studio for Studio's.
+        var running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(product.Exe));
+        foreach (var p in running) p.Dispose();
+        if ((s.RemoveOldVersions || weekly) && !Installer.IsBusy && running.Length == 0)
         {
             Installer.RemoveOtherVersions(version, product);
             if (weekly)
