@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             // The session watch keeps the app running once this window is closed.
             if (AppSettings.Current.CloseLauncherOnLaunch) Close();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (launch.IsCancellationRequested)
         {
             LaunchPanel.Visibility = Visibility.Collapsed;
         }

@@ -47,9 +47,9 @@ public static class Bootstrapper
         {
             version = await RobloxDeployment.GetLatestVersionAsync(ct, product);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException && Installer.IsInstalled(installed ?? "", product))
+        catch (Exception ex) when (!ct.IsCancellationRequested && Installer.IsInstalled(installed ?? "", product))
         {
-            // Offline, or Roblox's service is down: what's installed still plays.
+            // Offline, or Roblox's service is down or timed out: what's installed still plays.
             Log.Warn("Roblox version check failed, starting the installed version: " + ex.Message);
             version = installed!;
         }
