@@ -87,7 +87,7 @@ public static class RobloxUpdateWatcher
         {
             latest = await RobloxDeployment.GetLatestVersionAsync(ct);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             // No internet is the watcher's normal starting state, not a
             // fault worth a banner.
