@@ -220,6 +220,12 @@ public static class Bootstrapper
         }
     }
 
+    /// <summary>Takes Branetor's settings lock off Roblox's settings file, for an uninstall.</summary>
+    public static void UnlockRobloxSettings()
+    {
+        if (AppSettings.Current.LockApplied && BasicSettingsFile() is { } file) new FileInfo(file).IsReadOnly = false;
+    }
+
     /// <summary>The player's GlobalBasicSettings_N.xml with the highest N (Studio keeps its own file).</summary>
     private static string? BasicSettingsFile()
     {

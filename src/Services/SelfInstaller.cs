@@ -126,6 +126,7 @@ public static class SelfInstaller
             ProtocolHandler.Unregister();
             ProtocolHandler.UnregisterStudio();
             SystemTweaks.RemoveAll();
+            Bootstrapper.UnlockRobloxSettings();
         }
         catch (Exception ex)
         {
