@@ -156,13 +156,13 @@ public sealed partial class ActivityTracker
 
         if (line.Contains("game_join_loadtime", StringComparison.Ordinal))
         {
-            var universe = Number(UniversePattern().Match(line));
+            var universe = Number(SessionMonitor.UniversePattern().Match(line));
             if (universe <= 0) return;
             var place = Number(PlacePattern().Match(line));
             var game = new GameActivity(
                 place > 0 ? place : _placeId,
                 universe,
-                Number(UserIdPattern().Match(line)),
+                Number(UserIdentity.UserIdPattern().Match(line)),
                 _jobId ?? "",
                 _joinedAt ?? TimeOf(line),
                 // The UDMUX address is the one the client talks to; the machine address behind
@@ -214,13 +214,6 @@ public sealed partial class ActivityTracker
 
     [GeneratedRegex(@"UDMUX Address = ([0-9A-Fa-f.:]+), Port = [0-9]+")]
     private static partial Regex UdmuxPattern();
-
-    // The same patterns SessionMonitor and UserIdentity read the load-time report with.
-    [GeneratedRegex(@"universeid:([0-9]+)", RegexOptions.IgnoreCase)]
-    private static partial Regex UniversePattern();
-
-    [GeneratedRegex(@"userid:([0-9]+)", RegexOptions.IgnoreCase)]
-    private static partial Regex UserIdPattern();
 
     [GeneratedRegex(@"placeid:([0-9]+)", RegexOptions.IgnoreCase)]
     private static partial Regex PlacePattern();

@@ -277,7 +277,7 @@ namespace Branetor.Services
         }
 
         [GeneratedRegex(@"universeid:([0-9]+)", RegexOptions.IgnoreCase)]
-        private static partial Regex UniversePattern();
+        internal static partial Regex UniversePattern();
 
         /// <summary>Resolve the ids to names, offline-safe. Best effort.</summary>
         public static async Task ResolveGameNamesAsync(SessionRecord record)

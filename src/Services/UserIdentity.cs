@@ -107,5 +107,5 @@ public static partial class UserIdentity
     }
 
     [GeneratedRegex(@"userid:([0-9]+)", RegexOptions.IgnoreCase)]
-    private static partial Regex UserIdPattern();
+    internal static partial Regex UserIdPattern();
 }
