@@ -120,10 +120,11 @@ public partial class SettingsPage : UserControl
     // or how far along it is.
     private void RefreshAchievements()
     {
-        var (got, total) = Achievements.Count();
-        AchievementsHeader.Text = $"Achievements · {got} of {total}";
+        // One read of the history serves the count and the tiles.
+        var status = Achievements.Status();
+        AchievementsHeader.Text = $"Achievements · {status.Count(a => a.Unlocked)} of {status.Count}";
         AchievementsPanel.Children.Clear();
-        foreach (var s in Achievements.Status())
+        foreach (var s in status)
         {
             var text = new StackPanel { Margin = new Thickness(8, 0, 0, 0) };
             text.Children.Add(Ui.Label(s.Achievement.Name, 0));
