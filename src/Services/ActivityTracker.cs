@@ -147,9 +147,9 @@ public sealed partial class ActivityTracker
         if (UdmuxPattern().Match(line) is { Success: true } udmux)
         {
             _udmuxIp = udmux.Groups[1].Value;
-            // The address can come after the join was reported; the game stays the same, so
-            // only the address is filled in, without a new report.
-            if (Current is { ServerIp.Length: 0 } game && game.JobId == _jobId)
+            // The address can come after the join was reported, with the machine address in its
+            // place; the game stays the same, so only the address is changed, without a new report.
+            if (Current is { } game && game.JobId == _jobId && game.ServerIp != _udmuxIp)
                 Current = game with { ServerIp = _udmuxIp };
             return;
         }

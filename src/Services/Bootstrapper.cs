@@ -72,7 +72,8 @@ public static class Bootstrapper
         if ((s.RemoveOldVersions || weekly) && !Installer.IsBusy && running.Length == 0)
         {
             Installer.RemoveOtherVersions(version, product);
-            if (weekly)
+            // Studio's clean-up leaves the player's old versions, so only the player's stamps the week.
+            if (weekly && !studio)
             {
                 AppSettings.Current.LastAutoClean = DateTime.Now;
                 AppSettings.Save();

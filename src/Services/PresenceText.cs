@@ -27,19 +27,6 @@ public static class PresenceText
 
         // A failed lookup leaves the game unnamed, but the links to it still work.
         var name = string.IsNullOrWhiteSpace(details?.Name) ? Playing : details.Name;
-        return (name, TitleLine(game, s) ?? InGame, false);
-    }
-
-    /// <summary>
-    /// The player's title in this game ("Veteran · 64h"), when titles go to Discord and the
-    /// account playing is the signed-in one. With the account shown, the title rides on the
-    /// avatar's hover text instead (RichPresence.FlexText), so it isn't said twice.
-    /// </summary>
-    private static string? TitleLine(GameActivity game, AppSettings s)
-    {
-        if (!s.ShowTitleOnDiscord || s.DiscordShowAccount || !Titles.Showing(s)) return null;
-        if (game.UserId != RobloxAccount.Current?.UserId) return null;
-        var (title, minutes) = Titles.ForGame(game.UniverseId);
-        return title is null ? null : Titles.Describe(title, minutes);
+        return (name, InGame, false);
     }
 }

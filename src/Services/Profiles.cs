@@ -82,7 +82,7 @@ public static class Profiles
     public static void ClearRecent() => JsonStore.Save(RecentPath, new List<RecentProfile>());
 
     // ---- the service calls ----
-    private static async Task<long> FindIdAsync(string username, CancellationToken ct)
+    internal static async Task<long> FindIdAsync(string username, CancellationToken ct)
     {
         using var res = await RobloxDeployment.Http.PostAsJsonAsync(
             "https://users.roblox.com/v1/usernames/users",

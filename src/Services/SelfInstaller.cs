@@ -29,7 +29,7 @@ public static class SelfInstaller
 
     public static bool IsRunningInstalled => IsInstalledPath(Environment.ProcessPath);
 
-    /// <summary>A build run from its own build output (or under dotnet run), which may claim links without installing.</summary>
+    /// <summary>A Debug build run from its own build output (or under dotnet run), which may claim links without installing.</summary>
     public static bool IsDevBuild => IsDevPath(Environment.ProcessPath);
 
     /// <summary>What desktop shortcuts start: the installed copy when there is one, else this one.</summary>
@@ -40,13 +40,12 @@ public static class SelfInstaller
 
     /// <summary>
     /// The install offer is for a copy started by hand from somewhere else (a download, say). A restart
-    /// after an update, an uninstall or a link must run at once, and the installed copy and a dev build
+    /// after an update or a link must run at once, and the installed copy and a dev build
     /// never ask.
     /// </summary>
     public static bool ShouldOfferInstall(string[] args, string? exePath)
     {
         if (args.Any(a => a.Equals("--updated", StringComparison.OrdinalIgnoreCase)
-                          || a.Equals("--uninstall", StringComparison.OrdinalIgnoreCase)
                           || ProtocolHandler.IsRobloxLink(a) || ProtocolHandler.IsStudioLink(a)))
             return false;
         return !IsDevPath(exePath) && !IsInstalledPath(exePath);
@@ -55,7 +54,7 @@ public static class SelfInstaller
     public static bool IsInstalledPath(string? exePath) =>
         exePath is not null && Path.GetFullPath(exePath).Equals(Path.GetFullPath(InstalledExe), StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>dotnet itself (dotnet run), or an exe under a bin\Debug or bin\Release build folder.</summary>
+    /// <summary>dotnet itself (dotnet run), or an exe under a bin\Debug build folder; a Release build is what ships.</summary>
     public static bool IsDevPath(string? exePath)
     {
         if (string.IsNullOrEmpty(exePath)) return true;
@@ -64,7 +63,7 @@ public static class SelfInstaller
         var parts = exePath.Split('\\', '/');
         for (var i = 0; i + 1 < parts.Length; i++)
             if (parts[i].Equals("bin", StringComparison.OrdinalIgnoreCase)
-                && (parts[i + 1].Equals("Debug", StringComparison.OrdinalIgnoreCase) || parts[i + 1].Equals("Release", StringComparison.OrdinalIgnoreCase)))
+                && parts[i + 1].Equals("Debug", StringComparison.OrdinalIgnoreCase))
                 return true;
         return false;
     }

@@ -19,7 +19,7 @@ public static class ServerList
 
     private static string FilePath => Path.Combine(AppSettings.DataFolder, "servers.json");
 
-    /// <summary>Raised when the starred servers change.</summary>
+    /// <summary>Raised when the last server or the starred servers change.</summary>
     public static event Action? Changed;
 
     public static SavedServer? Last => Load().Last;
@@ -42,6 +42,7 @@ public static class ServerList
             store.Last = new SavedServer(placeId, universeId, name, jobId, "", DateTime.Now);
             JsonStore.Save(FilePath, store);
         }
+        Changed?.Invoke();
     }
 
     /// <summary>Names the last server's game once its details arrive, if it is still that game.</summary>
@@ -54,6 +55,7 @@ public static class ServerList
             store.Last = last with { Name = gameName };
             JsonStore.Save(FilePath, store);
         }
+        Changed?.Invoke();
     }
 
     /// <summary>Stars a server; starring one again moves it to the top with the new note.</summary>

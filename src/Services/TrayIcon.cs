@@ -4,8 +4,9 @@ using Forms = System.Windows.Forms;
 namespace Branetor.Services;
 
 /// <summary>
-/// The notification-area icon during a play session: shows the game being played and opens the main
-/// window on a click or from its menu. Lives on the UI thread; calls from elsewhere are passed there.
+/// The notification-area icon during a play session: shows the game being played, starts a few of
+/// the player's games from its menu, and opens the main window on a click or from its menu. Lives on
+/// the UI thread; calls from elsewhere are passed there.
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
@@ -22,6 +23,9 @@ public sealed class TrayIcon : IDisposable
         _menu = new Forms.ContextMenuStrip();
         _menu.Items.Add(_game);
         _menu.Items.Add(new Forms.ToolStripSeparator());
+        // Quick launch: the first games of the home page's list.
+        foreach (var (game, _) in Favorites.HomeList(5).Take(5))
+            _menu.Items.Add("Play " + game.Name, null, (_, _) => App.LaunchFromAnywhere(game.LaunchLink));
         _menu.Items.Add("Open Branetor", null, (_, _) => App.ShowMainWindow());
         _icon = new Forms.NotifyIcon
         {

@@ -15,7 +15,7 @@ public class IntegrationsTests
         JobId: "5c6b6e3a-job", Joined: new DateTime(2025, 1, 31, 18, 0, 0));
 
     [Fact]
-    public async Task RichPresence_JoinSetsTheActivity_LeavingClearsIt()
+    public async Task RichPresenceJoinSetsTheActivityLeavingClearsIt()
     {
         // A stand-in Discord under this test's own pipe prefix (a Unix socket here).
         var prefix = "bt-ipc-" + Guid.NewGuid().ToString("N")[..8] + "-";
@@ -62,14 +62,8 @@ public class IntegrationsTests
         finally { RobloxDeployment.Http = http; }
     }
 
-    private sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(answer(request));
-    }
-
     [Fact]
-    public void PresenceText_HiddenGameAndCustomStatus_NameNoGame()
+    public void PresenceTextHiddenGameAndCustomStatusNameNoGame()
     {
         var details = new GameDetails(Game.UniverseId, "Adopt Me!", "https://example.invalid/icon.png", Game.PlaceId);
 
@@ -88,7 +82,7 @@ public class IntegrationsTests
     }
 
     [Fact]
-    public void Clips_TaggedClipsGroupByGame_UntaggedByFileName()
+    public void ClipsTaggedClipsGroupByGameUntaggedByFileName()
     {
         // Videos exists on Windows; here the folder is only found once it exists under the test's home.
         Directory.CreateDirectory(Path.Combine(TestData.Root, "Videos"));
@@ -114,7 +108,7 @@ public class IntegrationsTests
     }
 
     [Fact]
-    public void Clips_LengthTextAndThePageChoices()
+    public void ClipsLengthTextAndThePageChoices()
     {
         Assert.Equal("15 seconds", Clips.LengthText(15));
         Assert.Equal("1 minute", Clips.LengthText(60));

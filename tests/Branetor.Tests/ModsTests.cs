@@ -30,7 +30,7 @@ public class ModsTests
     }
 
     [Fact]
-    public void Apply_lays_in_cursor_pack_and_game_crosshair_then_puts_originals_back()
+    public void ApplyLaysInCursorPackAndGameCrosshairThenPutsOriginalsBack()
     {
         if (Directory.Exists(ModManager.ModsFolder)) Directory.Delete(ModManager.ModsFolder, true);
         var version = TestData.NewFolder();
@@ -80,7 +80,7 @@ public class ModsTests
     }
 
     [Fact]
-    public void Pack_import_refuses_a_path_that_leaves_the_mods_folder()
+    public void PackImportRefusesAPathThatLeavesTheModsFolder()
     {
         var zip = MakeZip("content/fine.txt", "content/../../escaped.txt");
 
@@ -92,7 +92,7 @@ public class ModsTests
     }
 
     [Fact]
-    public void Publish_writes_pack_and_index_into_the_library_folder()
+    public void PublishWritesPackAndIndexIntoTheLibraryFolder()
     {
         var library = TestData.NewFolder();
         var source = TestData.NewFolder();

@@ -14,7 +14,7 @@ public class PerfTests
     private static readonly HardwareInfo Strong = new("Ryzen 7 7800X3D", 8, 31.9, new GpuInfo("NVIDIA GeForce RTX 4070", 12 * Gb, true), 144);
 
     [Fact]
-    public void AutoTune_gives_each_machine_its_tier_and_plan()
+    public void AutoTuneGivesEachMachineItsTierAndPlan()
     {
         var weak = AutoTune.Recommend(Weak);
         Assert.Equal("Low-end", weak.Tier);
@@ -45,7 +45,7 @@ public class PerfTests
     }
 
     [Fact]
-    public void Applying_a_plan_writes_the_performance_settings_and_keeps_what_was_on()
+    public void ApplyingAPlanWritesThePerformanceSettingsAndKeepsWhatWasOn()
     {
         var s = new AppSettings { HighProcessPriority = true, LightweightLauncher = false };
         foreach (var step in AutoTune.Recommend(Middle).Steps) step.Apply(s);
@@ -64,7 +64,7 @@ public class PerfTests
     }
 
     [Fact]
-    public void Connection_verdicts_follow_the_timings()
+    public void ConnectionVerdictsFollowTheTimings()
     {
         var good = ConnectionCheck.Summarize("Web", [20, 22, 20, 22]);
         Assert.Equal(21, good.AverageMs);
@@ -87,7 +87,7 @@ public class PerfTests
     }
 
     [Fact]
-    public async Task ServerFinder_reads_a_page_through_its_fetch_seam()
+    public async Task ServerFinderReadsAPageThroughItsFetchSeam()
     {
         var id = Guid.NewGuid().ToString();
         string? asked = null;
@@ -121,7 +121,7 @@ public class PerfTests
     }
 
     [Fact]
-    public void ProfileAdvisor_suggests_lighter_settings_for_heavy_games_only()
+    public void ProfileAdvisorSuggestsLighterSettingsForHeavyGamesOnly()
     {
         static SessionRecord Session(long universe, double cpu, double ramMb, double minutes = 8) =>
             new() { UniverseIds = [universe], AvgCpu = cpu, PeakRamMb = ramMb, Minutes = minutes };

@@ -32,7 +32,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task Tracker_follows_the_player_log_from_join_to_leave()
+    public async Task TrackerFollowsThePlayerLogFromJoinToLeave()
     {
         var folder = TestData.NewFolder();
         var log = Path.Combine(folder, "0.650.0.6500716_20250115T123450Z_Player_8F2A1_last.log");
@@ -73,7 +73,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void Tracker_starts_each_join_afresh_across_a_teleport()
+    public void TrackerStartsEachJoinAfreshAcrossATeleport()
     {
         var tracker = new ActivityTracker(TestData.NewFolder());
         var changes = new List<GameActivity?>();
@@ -97,10 +97,13 @@ public class SessionTests
         Assert.Equal((606849621L, 245662005L, JobB, "198.51.100.9"),
             (changes[2]!.PlaceId, changes[2]!.UniverseId, changes[2]!.JobId, changes[2]!.ServerIp));
         Assert.Same(changes[2], tracker.Current);
+        // A UDMUX line after the report replaces the machine address, without a new report.
+        tracker.Read(At("12:00:10.000", Udmux("203.0.113.8")));
+        Assert.Equal((3, "203.0.113.8"), (changes.Count, tracker.Current!.ServerIp));
     }
 
     [Fact]
-    public void Server_list_keeps_the_last_server_and_the_starred_ones()
+    public void ServerListKeepsTheLastServerAndTheStarredOnes()
     {
         var changed = 0;
         Action count = () => changed++;
@@ -128,8 +131,9 @@ public class SessionTests
             ServerList.Unsave(JobB);
             Assert.True(ServerList.IsSaved(JobA));
             Assert.False(ServerList.IsSaved(JobB));
-            // Three saves and one removal; the second Unsave had nothing to remove.
-            Assert.Equal(4, changed);
+            // Two joins, one naming, three saves and one removal; the other game's name and the
+            // second Unsave changed nothing.
+            Assert.Equal(7, changed);
         }
         finally
         {
@@ -138,7 +142,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void Session_end_reads_the_games_and_adds_playtime_with_a_title_once()
+    public void SessionEndReadsTheGamesAndAddsPlaytimeWithATitleOnce()
     {
         // Ids of their own, since the playtime file is shared with other tests.
         long a = 8_000_000_000 + Random.Shared.Next(1_000_000), b = a + 1;

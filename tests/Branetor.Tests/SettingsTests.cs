@@ -9,25 +9,26 @@ namespace Branetor.Tests;
 public class SettingsTests
 {
     /// <summary>Roblox's users and avatar APIs, answered from memory; the avatar wears <paramref name="parts"/>.</summary>
-    private static Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> FakeRoblox(Func<int[]> parts) =>
-        (request, _) =>
+    private static HttpClient FakeRoblox(Func<int[]> parts) => new(new Answer(request =>
         {
             string url = request.RequestUri!.ToString();
             string json = url.Contains("/usernames/users")
                 ? """{"data":[{"id":42,"name":"builder","displayName":"Builder"}]}"""
+                : url.EndsWith("/v1/users/42")
+                    ? """{"id":42,"name":"builder","displayName":"Builder"}"""
                 : url.EndsWith("/v1/users/42/avatar")
                     ? $$$"""{"bodyColors":{"headColorId":{{{parts()[0]}}},"torsoColorId":{{{parts()[1]}}},"leftArmColorId":{{{parts()[2]}}},"rightArmColorId":{{{parts()[3]}}},"leftLegColorId":{{{parts()[4]}}},"rightLegColorId":{{{parts()[5]}}}}}"""
                     : throw new InvalidOperationException("unexpected request " + url);
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
-        };
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+        }));
 
     [Fact]
-    public async Task Verification_target_is_on_no_body_part_now()
+    public async Task VerificationTargetIsOnNoBodyPartNow()
     {
-        var original = RobloxAccount.Send;
+        var original = RobloxDeployment.Http;
         // Six of the loud target tones are on the avatar already.
         int[] worn = [11, 24, 29, 105, 107, 305];
-        RobloxAccount.Send = FakeRoblox(() => worn);
+        RobloxDeployment.Http = FakeRoblox(() => worn);
         try
         {
             for (int i = 0; i < 40; i++)
@@ -38,15 +39,15 @@ public class SettingsTests
             }
             await Assert.ThrowsAsync<InvalidOperationException>(() => RobloxAccount.StartAsync("  "));
         }
-        finally { RobloxAccount.Send = original; }
+        finally { RobloxDeployment.Http = original; }
     }
 
     [Fact]
-    public async Task Verification_signs_in_only_when_every_part_wears_the_target_in_time()
+    public async Task VerificationSignsInOnlyWhenEveryPartWearsTheTargetInTime()
     {
-        var original = RobloxAccount.Send;
+        var original = RobloxDeployment.Http;
         int[] worn = [125, 125, 125, 125, 125, 125];
-        RobloxAccount.Send = FakeRoblox(() => worn);
+        RobloxDeployment.Http = FakeRoblox(() => worn);
         int changed = 0;
         Action count = () => changed++;
         RobloxAccount.Changed += count;
@@ -68,13 +69,13 @@ public class SettingsTests
             Assert.Equal(1, changed);
 
             // Past the code's lifetime it throws before asking Roblox at all.
-            RobloxAccount.Send = (_, _) => throw new InvalidOperationException("no request expected");
+            RobloxDeployment.Http = new HttpClient(new Answer(_ => throw new InvalidOperationException("no request expected")));
             var stale = pending with { Created = DateTime.Now - RobloxAccount.CodeLifetime - TimeSpan.FromMinutes(1) };
             await Assert.ThrowsAsync<TimeoutException>(() => RobloxAccount.CheckAsync(stale, default));
         }
         finally
         {
-            RobloxAccount.Send = original;
+            RobloxDeployment.Http = original;
             RobloxAccount.SignOut();
             RobloxAccount.Changed -= count;
         }
@@ -82,7 +83,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Showcase_picks_the_chosen_title_game_and_the_active_banner()
+    public void ShowcasePicksTheChosenTitleGameAndTheActiveBanner()
     {
         var s = AppSettings.Current;
         var (game, banner) = (s.ShowcaseTitleGame, s.ShowcaseBanner);
@@ -112,7 +113,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Plus_remembered_answer_grants_only_for_its_account_in_time()
+    public void PlusRememberedAnswerGrantsOnlyForItsAccountInTime()
     {
         var now = DateTimeOffset.FromUnixTimeMilliseconds(1_800_000_000_000);
         long day = 86_400_000, t = now.ToUnixTimeMilliseconds();
@@ -129,7 +130,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Backup_round_trip_and_refuses_foreign_zips()
+    public void BackupRoundTripAndRefusesForeignZips()
     {
         string mod = Path.Combine(AppSettings.DataFolder, "Modifications", "settings-test", "sky.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(mod)!);
@@ -154,7 +155,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Sync_code_round_trip_and_rejects_bad_codes()
+    public void SyncCodeRoundTripAndRejectsBadCodes()
     {
         var from = new AppSettings { Theme = "ocean", CustomAccent = "#12AB34", CustomLightBase = true };
         var pinned = new List<RecentGame> { new() { UniverseId = 770001, PlaceId = 770002, Name = "Racing" } };

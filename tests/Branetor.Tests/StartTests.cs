@@ -64,11 +64,12 @@ public class StartTests
 
         Assert.True(SelfInstaller.ShouldOfferInstall([], downloaded));
         Assert.False(SelfInstaller.ShouldOfferInstall(["--updated"], downloaded));
-        Assert.False(SelfInstaller.ShouldOfferInstall(["--uninstall"], downloaded));
         Assert.False(SelfInstaller.ShouldOfferInstall(["roblox-player:1+launchmode:play"], downloaded));
         Assert.False(SelfInstaller.ShouldOfferInstall(["roblox-studio:1+launchmode:edit"], downloaded));
         Assert.False(SelfInstaller.ShouldOfferInstall([], SelfInstaller.InstalledExe));
-        Assert.False(SelfInstaller.ShouldOfferInstall([], @"C:\src\Branetor\src\bin\Release\net10.0-windows\Branetor.exe"));
+        Assert.False(SelfInstaller.ShouldOfferInstall([], @"C:\src\Branetor\src\bin\Debug\net10.0-windows\Branetor.exe"));
+        // What the README's dotnet publish writes is the release, not a dev build.
+        Assert.True(SelfInstaller.ShouldOfferInstall([], @"C:\src\Branetor\src\bin\Release\net10.0-windows\win-x64\publish\Branetor.exe"));
         Assert.False(SelfInstaller.ShouldOfferInstall([], null));
     }
 }

@@ -26,3 +26,10 @@ internal static class TestData
         return path;
     }
 }
+
+/// <summary>Answers RobloxDeployment.Http's requests on this machine, as the test says.</summary>
+internal sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+        Task.FromResult(answer(request));
+}
