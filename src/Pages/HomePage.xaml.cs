@@ -10,7 +10,7 @@ using Branetor.Settings;
 namespace Branetor.Pages;
 
 /// <summary>
-/// The first page: a greeting, Play, Roblox's status, the play streak, the game being played with Roblox's
+/// The first page: a greeting, Play, a player lookup, Roblox's status, the play streak, the game being played with Roblox's
 /// live load, and the pinned and recent games to launch again, each with its private note.
 /// </summary>
 public partial class HomePage : UserControl
@@ -78,6 +78,8 @@ public partial class HomePage : UserControl
     private void OnAccountChanged() => Dispatcher.InvokeAsync(ShowGreeting);
 
     private void Play_Click(object sender, RoutedEventArgs e) => Launch("");
+
+    private void LookUp_Click(object sender, RoutedEventArgs e) => new ProfileWindow { Owner = Window.GetWindow(this) }.Show();
 
     /// <summary>Launches from the main window with its progress, or from wherever this page is.</summary>
     private void Launch(string link)
@@ -299,8 +301,8 @@ public partial class HomePage : UserControl
             box.Text = notes.GetValueOrDefault((long)box.Tag, "");
     }
 
-    /// <summary>A game icon from its web address; it downloads by itself, and a bad address shows none.</summary>
-    private static BitmapImage? Picture(string? url)
+    /// <summary>A picture from its web address; it downloads by itself, and a bad address shows none.</summary>
+    internal static BitmapImage? Picture(string? url)
     {
         if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
         try
