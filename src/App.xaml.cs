@@ -378,7 +378,7 @@ namespace Branetor
                 // through NameLast and Rename once the details arrive.
                 ServerList.Remember(game.PlaceId, game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var gn) ? gn : null, game.JobId);
                 FpsHistory.SetGame(game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var fn) ? fn : null);
-                _ = OnGameJoinedAsync(game, tray);
+                _ = OnGameJoinedAsync(game, tray, tracker);
             };
             var following = tracker.RunAsync(launchedAt, stop.Token);
 
@@ -742,7 +742,7 @@ namespace Branetor
             }
         }
 
-        static async Task OnGameJoinedAsync(GameActivity game, TrayIcon tray)
+        static async Task OnGameJoinedAsync(GameActivity game, TrayIcon tray, ActivityTracker tracker)
         {
             try
             {
@@ -758,24 +758,26 @@ namespace Branetor
                 RecentGames.Record(game, details);
                 tray?.SetGame(details?.Name);
 
+                // A UDMUX line after the join may have replaced the machine address by now.
+                var ip = tracker.Current is { } now && now.JobId == game.JobId ? now.ServerIp : game.ServerIp;
                 // An empty server address means location lookup can't work, so the join follow-up
                 // stops after the name and tray update.
-                if (game.ServerIp.Length == 0)
+                if (ip.Length == 0)
                 {
                     Log.Warn("Server location: no server address in Roblox's log");
                     return;
                 }
 
-                var place = await RobloxApi.ServerLocationAsync(game.ServerIp);
+                var place = await RobloxApi.ServerLocationAsync(ip);
                 if (place is not null)
                 {
-                    Log.Info("Server location: " + game.ServerIp + " → " + place);
+                    Log.Info("Server location: " + ip + " → " + place);
                     if (CurrentGame == game) { CurrentServerLocation = place; CurrentGameChanged?.Invoke(); }
                     tray?.SetGame((details?.Name ?? "a game") + " (" + place + ")");
                 }
                 else
                 {
-                    Log.Warn("Server location: no location found for " + game.ServerIp);
+                    Log.Warn("Server location: no location found for " + ip);
                 }
                 if (place is not null && AppSettings.Current.ShowServerLocation)
                     ToastWindow.Show("Connected to server", place, details?.Name, details?.Icon);
