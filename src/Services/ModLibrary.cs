@@ -130,20 +130,22 @@ public static class ModLibrary
                 }
             }
 
-            // Out with the old before anything new lands, so leftovers of an old pack can't
-            // bleed under a new one.
-            foreach (var old in Conflicts(mod))
+            var files = Extract(temp, ModManager.ModsFolder, () =>
             {
-                Remove(old.Id);
-            }
-            // Reinstalling the same id first removes the files its previous version recorded, so
-            // files dropped from the new version don't linger.
-            if (Installed().ContainsKey(mod.Id))
-            {
-                Remove(mod.Id);
-            }
-
-            var files = Extract(temp, ModManager.ModsFolder);
+                // Out with the old before anything new lands, so leftovers of an old pack can't
+                // bleed under a new one. Extract calls this only once every path has passed its
+                // check, so a pack it refuses leaves the installed ones alone.
+                foreach (var old in Conflicts(mod))
+                {
+                    Remove(old.Id);
+                }
+                // Reinstalling the same id first removes the files its previous version recorded, so
+                // files dropped from the new version don't linger.
+                if (Installed().ContainsKey(mod.Id))
+                {
+                    Remove(mod.Id);
+                }
+            });
             var installed = Installed();
             installed[mod.Id] = new InstalledMod(mod.Id, mod.Name, mod.Version, files);
             SaveInstalled(installed);
@@ -206,7 +208,7 @@ public static class ModLibrary
         Log.Info($"Library: removed {mod.Name}");
     }
 
-    private static List<string> Extract(string zipPath, string modsFolder)
+    private static List<string> Extract(string zipPath, string modsFolder, Action clearOld)
     {
         string root = Path.GetFullPath(modsFolder) + Path.DirectorySeparatorChar;
         using var zip = ZipFile.OpenRead(zipPath);
@@ -228,22 +230,36 @@ public static class ModLibrary
                 throw new InvalidDataException($"The mod contains an unsafe path ({entry.FullName}), so it wasn't installed.");
             }
         }
+        clearOld();
         var written = new List<string>();
-        foreach (var entry in zip.Entries)
+        try
         {
-            // This must match the normalisation in the validation pass exactly, so only checked
-            // destinations are written.
-            var rel = entry.FullName.Replace('\\', '/').TrimStart('/');
-            if (rel.Length == 0 || rel.EndsWith('/'))
+            foreach (var entry in zip.Entries)
             {
-                continue;
+                // This must match the normalisation in the validation pass exactly, so only checked
+                // destinations are written.
+                var rel = entry.FullName.Replace('\\', '/').TrimStart('/');
+                if (rel.Length == 0 || rel.EndsWith('/'))
+                {
+                    continue;
+                }
+                string dest = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                entry.ExtractToFile(dest, overwrite: true);
+                // Stored relative to the mods folder with OS separators. Remove and Conflicts rely on
+                // this form.
+                written.Add(Path.GetRelativePath(root, dest));
             }
-            string dest = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            entry.ExtractToFile(dest, overwrite: true);
-            // Stored relative to the mods folder with OS separators. Remove and Conflicts rely on
-            // this form.
-            written.Add(Path.GetRelativePath(root, dest));
+        }
+        catch
+        {
+            // A write that fails part-way (a file in use, say) takes back what this pack wrote,
+            // since nothing records those files for Remove.
+            foreach (var file in written)
+            {
+                try { File.Delete(Path.Combine(root, file)); } catch { /* best effort */ }
+            }
+            throw;
         }
         return written;
     }

@@ -328,9 +328,16 @@ namespace Branetor.Services
 
         public static void Add(SessionRecord record)
         {
-            // A history that cannot be read loads as empty, so adding to it replaces the old file
-            // with only this record.
-            var list = Load();
+            // A history that is there but can't be read (in use, or left half-written) is not
+            // written over with only this record; this one record is lost instead of all of them.
+            List<SessionRecord> list;
+            try
+            {
+                list = File.Exists(FilePath)
+                    ? System.Text.Json.JsonSerializer.Deserialize<List<SessionRecord>>(File.ReadAllText(FilePath)) ?? new()
+                    : new();
+            }
+            catch (Exception ex) { Log.Warn("Session history unreadable, so this session wasn't added: " + ex.Message); return; }
             // Newest first; anything past Keep is dropped from the end.
             list.Insert(0, record);
             if (list.Count > Keep) list.RemoveRange(Keep, list.Count - Keep);

@@ -92,6 +92,43 @@ public class ModsTests
     }
 
     [Fact]
+    public async Task LibraryInstallLeavesTheOldPackForARefusedOneAndTakesBackAHalfWrittenOne()
+    {
+        if (Directory.Exists(ModManager.ModsFolder)) Directory.Delete(ModManager.ModsFolder, true);
+        var packs = new Dictionary<string, byte[]>();
+        LibraryMod Pack(string id, params string[] entries)
+        {
+            var bytes = File.ReadAllBytes(MakeZip(entries));
+            packs[$"https://mods.test/{id}.zip"] = bytes;
+            return new LibraryMod { Id = id, Name = id, Download = $"https://mods.test/{id}.zip",
+                Sha256 = Convert.ToHexString(SHA256.HashData(bytes)), Files = [.. entries] };
+        }
+        var sky = Path.Combine(ModManager.ModsFolder, "content", "sky.png");
+        var http = RobloxDeployment.Http;
+        RobloxDeployment.Http = new HttpClient(new Answer(request =>
+            new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(packs[request.RequestUri!.ToString()]) }));
+        try
+        {
+            await ModLibrary.InstallAsync(Pack("old", "content/sky.png"), new Progress<double>(), CancellationToken.None);
+
+            // A pack with a path out of the mods folder is refused before the old pack is touched.
+            await Assert.ThrowsAsync<InvalidDataException>(() =>
+                ModLibrary.InstallAsync(Pack("bad", "content/sky.png", "../escaped.txt"), new Progress<double>(), CancellationToken.None));
+            Assert.True(ModLibrary.Installed().ContainsKey("old"));
+            Assert.Equal("pack:content/sky.png", File.ReadAllText(sky));
+
+            // A folder where the pack's second file goes stops the write part-way; the first file
+            // it wrote is taken back rather than left untracked.
+            Directory.CreateDirectory(Path.Combine(ModManager.ModsFolder, "content", "blocked.png"));
+            await Assert.ThrowsAnyAsync<Exception>(() =>
+                ModLibrary.InstallAsync(Pack("new", "content/sky.png", "content/blocked.png"), new Progress<double>(), CancellationToken.None));
+            Assert.False(File.Exists(sky));
+            Assert.Empty(ModLibrary.Installed());
+        }
+        finally { RobloxDeployment.Http = http; }
+    }
+
+    [Fact]
     public void PublishWritesPackAndIndexIntoTheLibraryFolder()
     {
         var library = TestData.NewFolder();

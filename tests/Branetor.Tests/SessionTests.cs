@@ -1,4 +1,5 @@
 using Branetor.Services;
+using Branetor.Settings;
 
 namespace Branetor.Tests;
 
@@ -169,5 +170,20 @@ public class SessionTests
         Assert.Equal((null, 660), End(a, 660));
         Assert.Equal(("Regular", 1260), End(a, 600));
         Assert.Equal((null, 1290), End(a, 30));
+    }
+
+    [Fact]
+    public void SessionHistoryLeavesAFileItCantReadAsItIs()
+    {
+        var file = Path.Combine(AppSettings.DataFolder, "sessions.json");
+        Directory.CreateDirectory(AppSettings.DataFolder);
+        File.WriteAllText(file, "[{\"Minutes\":30},{\"Minu");   // an earlier save cut short
+        SessionHistory.Add(new SessionRecord { Minutes = 5 });
+        Assert.Equal("[{\"Minutes\":30},{\"Minu", File.ReadAllText(file));
+
+        File.Delete(file);
+        SessionHistory.Add(new SessionRecord { Minutes = 5 });
+        Assert.Equal(5, Assert.Single(SessionHistory.Load()).Minutes);
+        File.Delete(file);
     }
 }
