@@ -643,7 +643,15 @@ namespace Branetor
                         return;
                     }
 
-                    _replay = await ReplayBuffer.StartAsync(AppSettings.Current, ct);
+                    var restarted = await ReplayBuffer.StartAsync(AppSettings.Current, ct);
+                    // As in StartReplayAsync: a session that ended during the restart has already
+                    // run its cleanup, so the new recorder is disposed here rather than kept.
+                    if (ct.IsCancellationRequested)
+                    {
+                        if (restarted is not null) await restarted.DisposeAsync();
+                        return;
+                    }
+                    _replay = restarted;
                     // If a restart can't start the recorder, the watch ends quietly. Clips stay
                     // off until the next session.
                     if (_replay is null) return;

@@ -218,7 +218,12 @@ public sealed class FloatingPaws : CatDecor
     private void Build()
     {
         // Clearing first means repeated Animate or resize calls replace the shapes rather than
-        // piling them up.
+        // piling them up. Their animations repeat forever, so they are stopped first.
+        foreach (FrameworkElement old in _canvas.Children)
+        {
+            old.BeginAnimation(Canvas.TopProperty, null);
+            old.RenderTransform.BeginAnimation(RotateTransform.AngleProperty, null);
+        }
         _canvas.Children.Clear();
         var width = ActualWidth;
         var height = ActualHeight;

@@ -252,6 +252,13 @@ public partial class IntegrationsPage : UserControl
             ShowHotkeyNote(Hotkey.Problem(pressed2) ?? name + " can't be used as a clip key. Try a letter, number or F-key.");
             return;
         }
+        // The overlay's key is refused here as the overlay refuses the clip key, so one press
+        // cannot trigger both.
+        if (candidate == OverlayKey())
+        {
+            ShowHotkeyNote(candidate + " already shows the overlay. Try another combination.");
+            return;
+        }
         SaveHotkey(candidate);
     }
 
@@ -314,7 +321,13 @@ public partial class IntegrationsPage : UserControl
             string path = file.FullName;
             var play = new Button { Content = "Play", Style = (Style)FindResource("GhostButton"),
                 Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(0, 0, 6, 0) };
-            play.Click += (_, _) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            play.Click += (_, _) =>
+            {
+                // A clip deleted or moved since the list was built can't open; the list is built
+                // again without it.
+                try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+                catch (Exception ex) { Log.Warn("Couldn't play clip: " + ex.Message); RefreshClips(); }
+            };
             var copy = new Button { Content = "Copy", Style = (Style)FindResource("PrimaryButton"),
                 Padding = new Thickness(14, 6, 14, 6), ToolTip = "Copies the video file: paste it into Discord with Ctrl+V" };
             copy.Click += (_, _) =>

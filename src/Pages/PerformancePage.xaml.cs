@@ -335,10 +335,11 @@ public partial class PerformancePage : UserControl
         var code = PresetCode.Encode(PerformanceSnapshot.Capture(AppSettings.Current));
         // If the clipboard throws, the code goes into CodeBox so the user can still copy it by
         // hand.
-        try { Clipboard.SetText(code); } catch { CodeBox.Text = code; }       // clipboard can be busy or unavailable
-        CodeNote.Text = "Copied: " + code;
+        var copied = true;
+        try { Clipboard.SetText(code); } catch { CodeBox.Text = code; copied = false; }       // clipboard can be busy or unavailable
+        CodeNote.Text = (copied ? "Copied: " : "The clipboard is busy, so the code is in the box: ") + code;
         CodeNote.Visibility = Visibility.Visible;
-        CopyCodeText.Text = "Copied!";
+        CopyCodeText.Text = copied ? "Copied!" : "Copy my code";
         // The button text reverts after 1.8 seconds. Clicking again within that time starts
         // another delay, and each one restores the label when it ends.
         await Task.Delay(1800);
@@ -366,14 +367,14 @@ public partial class PerformancePage : UserControl
 
     // ---------- Storage & cleaner ----------
 
-    private bool _measuring;
+    private bool _measuring, _measureAgain;
 
     private async Task RefreshStorageAsync()
     {
         // A second call while one is still measuring returns at once, so a clear and a repair
-        // finishing together don't both rebuild StorageList. The skipped call does not measure
-        // again afterwards.
-        if (_measuring) return;
+        // finishing together don't both rebuild StorageList. The running one then measures once
+        // more, so what the skipped call cleared still shows.
+        if (_measuring) { _measureAgain = true; return; }
         _measuring = true;
         try
         {
@@ -404,6 +405,7 @@ public partial class PerformancePage : UserControl
             StorageTotal.Text = "Couldn't measure storage";
         }
         finally { _measuring = false; }
+        if (_measureAgain) { _measureAgain = false; await RefreshStorageAsync(); }
     }
 
     /// <summary>One row per storage category, with a bar showing its share of the biggest one.</summary>
@@ -444,8 +446,12 @@ public partial class PerformancePage : UserControl
             {
                 clear.IsEnabled = false;
                 clear.Content = "…";
-                var freed = await Storage.ClearAsync(item.Key);
-                Log.Info($"Cleared {item.Name}: {Cleaner.FormatSize(freed)}");
+                try
+                {
+                    var freed = await Storage.ClearAsync(item.Key);
+                    Log.Info($"Cleared {item.Name}: {Cleaner.FormatSize(freed)}");
+                }
+                catch (Exception ex) { Log.Warn($"Couldn't clear {item.Name}: " + ex.Message); }
                 // The button is never re-enabled here; RefreshStorageAsync replaces the whole row,
                 // including this button.
                 await RefreshStorageAsync();
@@ -499,9 +505,15 @@ public partial class PerformancePage : UserControl
         // The keys are cleared one after another and their freed bytes summed. The note below is
         // written after the refresh, so it replaces the "can be cleared" text that
         // RefreshStorageAsync just set.
-        foreach (var key in new[] { "old", "downloads", "cache", "logs" })
-            freed += await Storage.ClearAsync(key);
+        string? failed = null;
+        try
+        {
+            foreach (var key in new[] { "old", "downloads", "cache", "logs" })
+                freed += await Storage.ClearAsync(key);
+        }
+        catch (Exception ex) { Log.Warn("Clear all stopped: " + ex.Message); failed = ex.Message; }
         await RefreshStorageAsync();
-        StorageNote.Text = freed > 0 ? $"Freed {Cleaner.FormatSize(freed)}. Files Roblox is using right now were skipped." : "Already clean.";
+        StorageNote.Text = failed is not null ? $"Freed {Cleaner.FormatSize(freed)} before clearing stopped ({failed})."
+            : freed > 0 ? $"Freed {Cleaner.FormatSize(freed)}. Files Roblox is using right now were skipped." : "Already clean.";
     }
 }

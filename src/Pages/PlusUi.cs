@@ -550,9 +550,9 @@ internal static class PlusUi
         if (points.Count >= 2)
         {
             // Headroom of 10% above the highest sample keeps the peak off the top edge: a max of
-            // 144 gives a scale of 158.4, so the peak sits about 10 units below the top. If every
-            // sample is 0, max is 0 and the division yields NaN or infinity.
-            double max = points.Max() * 1.1;
+            // 144 gives a scale of 158.4, so the peak sits about 10 units below the top. The floor
+            // of 1 keeps a run of all-zero samples a flat line along the bottom.
+            double max = Math.Max(1, points.Max()) * 1.1;
             var line = new PointCollection();
             for (int i = 0; i < points.Count; i++)
                 line.Add(new Point(i / (double)(points.Count - 1) * 640, 110 - points[i] / max * 110));

@@ -61,7 +61,9 @@ public static class MultiInstance
             try { if (owned) mutex?.ReleaseMutex(); } catch { }
             mutex?.Dispose();
             wake?.Dispose();
-            Holding = false;
+            // An Enable that came after this thread's Disable holds the lock again, so Holding
+            // stays as that one set it.
+            if (_stop is null) Holding = false;
         })
         { IsBackground = true, Name = "Branetor multi-instance" };
         _holder.Start();

@@ -24,7 +24,8 @@ public static class PresetCode
             if (Flags[i].Get(snapshot)) flags |= 1 << i;
 
         // Only the flags bitmask is hex.
-        return $"{Prefix}{snapshot.RobloxGraphicsQuality}.{snapshot.RobloxFpsCap}.{flags:x}";
+        // Invariant, so a negative quality reads back on a machine with another minus sign.
+        return string.Create(CultureInfo.InvariantCulture, $"{Prefix}{snapshot.RobloxGraphicsQuality}.{snapshot.RobloxFpsCap}.{flags:x}");
     }
 
     public static PerformanceSnapshot Decode(string code)
@@ -41,9 +42,9 @@ public static class PresetCode
         // The FPS cap allows no sign, but quality may be negative. Clamp brings both back into
         // range.
         if (parts.Length != 3
-            || !int.TryParse(parts[0], NumberStyles.AllowLeadingSign, null, out var gq)
-            || !int.TryParse(parts[1], NumberStyles.None, null, out var fps)
-            || !int.TryParse(parts[2], NumberStyles.AllowHexSpecifier, null, out var flags))
+            || !int.TryParse(parts[0], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var gq)
+            || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var fps)
+            || !int.TryParse(parts[2], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var flags))
         {
             throw new FormatException("That code is damaged or incomplete. Copy the whole thing and try again.");
         }

@@ -153,12 +153,19 @@ public sealed class ReplayBuffer : IAsyncDisposable
         var attempts = Attempts(ClipArgs.ScreenSource(s.ClipMonitor, fps), s.ClipEncoder, s.ClipAudio);
         foreach (var attempt in attempts)
         {
+            // A cancelled start lets the mutex go, so a later start can record.
+            if (ct.IsCancellationRequested) single.Dispose();
             ct.ThrowIfCancellationRequested();
             // Anything left in the folder belongs to a try that didn't work.
             try { if (Directory.Exists(folder)) Directory.Delete(folder, true); } catch { }
             Directory.CreateDirectory(folder);
             var buffer = new ReplayBuffer(FfmpegTool.ExePath, folder, s.ClipSeconds);
-            if (await buffer.TryStartAsync(attempt, s, fps, ++attemptNo, ct))
+            bool started;
+            // Cancelled mid-try, the try's FFmpeg and sound are stopped and the mutex let go
+            // before the cancellation goes on to the caller.
+            try { started = await buffer.TryStartAsync(attempt, s, fps, ++attemptNo, ct); }
+            catch { await buffer.DisposeAsync(); single.Dispose(); throw; }
+            if (started)
             {
                 // The mutex passes to the buffer only on success; failed buffers are disposed with
                 // _single still null, so they never release it.

@@ -98,7 +98,9 @@ public sealed class VoiceClip : IDisposable
 
         var engine = new SpeechRecognitionEngine(info);
         var builder = new GrammarBuilder(new Choices(Phrases)) { Culture = info.Culture };
-        engine.LoadGrammar(new Grammar(builder) { Name = "Branetor clip" });
+        // Anything that throws before the engine passes to a VoiceClip disposes it first.
+        try { engine.LoadGrammar(new Grammar(builder) { Name = "Branetor clip" }); }
+        catch { engine.Dispose(); throw; }
         try
         {
             // With no input device this throws InvalidOperationException. The engine has not yet
@@ -140,7 +142,8 @@ public sealed class VoiceClip : IDisposable
         };
         // Multiple keeps the engine listening after each phrase instead of stopping at the first
         // one.
-        engine.RecognizeAsync(RecognizeMode.Multiple);
+        try { engine.RecognizeAsync(RecognizeMode.Multiple); }
+        catch { engine.Dispose(); throw; }
         Log.Info("Voice clip: listening (" + info.Culture.Name + ")");
         // The stop action cancels the running recognition. Dispose calls it before it disposes the
         // engine.
