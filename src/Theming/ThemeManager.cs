@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Branetor.Services;
 using Branetor.Settings;
-using Accent = System.Windows.Media.Color;
 
 namespace Branetor.Theming;
 
@@ -80,7 +79,7 @@ public static class ThemeManager
     /// How long a brush takes to cross-fade to a new theme colour.
     private static readonly Duration FadeDuration = new(TimeSpan.FromMilliseconds(260));
 
-    private static void Set(string key, Accent color, bool animate)
+    private static void Set(string key, Color color, bool animate)
     {
         var resources = Application.Current.Resources;
         // The first apply, or any apply without animate, just swaps in a new brush with no fade.
@@ -126,10 +125,10 @@ public static class ThemeManager
         Application.Current.Resources[key] = target;
     }
 
-    private static Accent WithAlpha(Accent c, byte a) => Accent.FromArgb(a, c.R, c.G, c.B);
+    private static Color WithAlpha(Color c, byte a) => Color.FromArgb(a, c.R, c.G, c.B);
 
     /// Colour from HSV with h in degrees [0,360).
-    public static Accent FromHsv(double h, double s, double v)
+    public static Color FromHsv(double h, double s, double v)
     {
         var chroma = v * s;
         // x is the second-largest channel within the current 60° sector of the hue circle.
@@ -146,7 +145,7 @@ public static class ThemeManager
         };
         // Each channel is truncated, not rounded. For example, v = 1 and s = 0 gives (1 + 0) × 255
         // = 255, which is white.
-        return Accent.FromRgb(
+        return Color.FromRgb(
             (byte)((r + m) * 255),
             (byte)((g + m) * 255),
             (byte)((b + m) * 255));
