@@ -5,7 +5,7 @@ using Branetor.Services;
 namespace Branetor.Theming;
 
 /// <summary>
-/// A complete Branetor colour scheme. (Issue #74.) The presets
+/// A complete Branetor colour scheme. The presets
 /// (Soul, Light, Dark, Lunar, Ocean, Kiwi, Ember) are just
 /// palettes these same fields hold. A theme only recolours the
 /// app: the sidebar, cards and text. Server tiles keep their own

@@ -8,7 +8,7 @@ using Branetor.Settings;
 namespace Branetor.Theming;
 
 /// <summary>
-/// The built-in themes. (Issue #74.)
+/// The built-in themes.
 ///
 /// Soul is the original: violet and cyan on deep dark. Light is
 /// the one most people asked for. Dark is a calmer, near-white
@@ -27,7 +27,7 @@ public static class ThemePresets
     /// A theme's own accent cycle. Galaxy has one: it walks a
     /// rainbow, and because every accented thing reads the
     /// theme's accent brushes, the whole app changes colour with
-    /// it. (Issue #74.)
+    /// it.
     /// </summary>
     static readonly Color[] GalaxyColors =
     {
@@ -147,7 +147,6 @@ public static class ThemePresets
     /// <summary>
     /// Every theme shown to the user, including their custom one,
     /// and the one from the theme maker if they have saved one.
-    /// (Issue #74.)
     /// </summary>
     public static List<ThemePreset> WithCustom()
     {
@@ -184,7 +183,7 @@ public static class ThemePresets
             TextMuted:    C("#9D96BE"),
             Accent:       C("#8B6CFF"),
             // Soul's accent swings back and forth, violet into cyan,
-            // wherever an accent shows. (Issue #74.)
+            // wherever an accent shows.
             OnAccent:     C("#0E0B1A"),
             AccentCycle:  new[] { C("#8B6CFF"), C("#5EF2FF") },
             CycleSeconds: 10,
@@ -326,7 +325,7 @@ public static class ThemePresets
             OnAccent:     C("#FFFFFF"),
             SeasonMonth:  12),
 
-        // The developer's theme, testers only. (Issue #74.)
+        // The developer's theme, testers only.
         // Pink, lilac and blue, cycling back and forth.
         new ThemePreset(
             Id: "catboy",
@@ -362,7 +361,7 @@ public static class ThemePresets
     /// <summary>Themes being tried out: never saved, gone on restart.</summary>
     public static readonly HashSet<string> Previewing = new();
 
-    /// <summary>The accent swatches in Settings. (Issue #74.)</summary>
+    /// <summary>The accent swatches in Settings.</summary>
     public static readonly string[] Swatches =
     {
         "#8B6CFF", "#5EF2FF", "#38BDF8", "#3B82F6", "#22C55E",
