@@ -62,22 +62,22 @@ public static class ThemeMaker
 
     /// A design built into a live theme. With a second accent colour, the accent
     /// cycles between the two.
-    public static ThemePreset Build(ThemeDesign d)
+    public static ThemePreset Build(ThemeDesign design)
     {
         // A field that fails to parse falls back to the matching default colour, so a bad field
         // never stops a theme from being built.
-        var background = Parse(d.Background, "#15121D");
-        var surface = Parse(d.Surface, "#201C2B");
-        var text = Parse(d.Text, "#F3F0F8");
-        var accent = Parse(d.Accent, "#8B6CFF");
+        var background = Parse(design.Background, "#15121D");
+        var surface = Parse(design.Surface, "#201C2B");
+        var text = Parse(design.Text, "#F3F0F8");
+        var accent = Parse(design.Accent, "#8B6CFF");
         // The button's own label: dark on a pale button, white on a deep one.
         var onAccent = ColorText.PrefersDarkText(accent.R, accent.G, accent.B)
             ? Color.FromRgb(0x11, 0x11, 0x14)
             : Colors.White;
         // There is a cycle only when the second accent parses. An empty or invalid Accent2 leaves
         // the accent static.
-        var cycle = ColorText.Parse(d.Accent2) is { } h
-            ? new[] { accent, Color.FromRgb(h.r, h.g, h.b) }
+        var cycle = ColorText.Parse(design.Accent2) is { } second
+            ? new[] { accent, Color.FromRgb(second.r, second.g, second.b) }
             : null;
 
         // Derived shades are blends, not stored colours. For example, SurfaceHover is 7% of the
@@ -85,7 +85,7 @@ public static class ThemeMaker
         // = 46.77, rounded to 47.
         return new ThemePreset(
             Id: Id,
-            Name: string.IsNullOrWhiteSpace(d.Name) ? "My theme" : d.Name.Trim(),
+            Name: string.IsNullOrWhiteSpace(design.Name) ? "My theme" : design.Name.Trim(),
             Description: "Made in the theme maker",
             Background: background,
             Surface: surface,
@@ -104,12 +104,12 @@ public static class ThemeMaker
     /// surface, text, accent (and accent 2, when there is one) packed into base64url.
     private const string CodePrefix = "SOUL-";
 
-    public static string ToCode(ThemeDesign d)
+    public static string ToCode(ThemeDesign design)
     {
-        // Name first, no character in it that could split a colour's field, and
+        // Name after the version, no character in it that could split a colour's field, and
         // capped — a code is meant to paste into chat.
         var payload = string.Join("|",
-            "1", Clean(d.Name), d.Background, d.Surface, d.Text, d.Accent, d.Accent2 ?? "");
+            "1", Clean(design.Name), design.Background, design.Surface, design.Text, design.Accent, design.Accent2 ?? "");
         var bytes = Encoding.UTF8.GetBytes(payload);
         // Padding is dropped and '+' and '/' are swapped for '-' and '_', so the code survives
         // chat and URLs.
@@ -136,13 +136,13 @@ public static class ThemeMaker
             if (parts.Length < 7 || parts[0] != "1") return null;
             // The name is cleaned again on decode, because a hand-made code could carry control
             // characters or an overlong name.
-            var d = new ThemeDesign { Name = Clean(parts[1]), Background = parts[2], Surface = parts[3],
+            var design = new ThemeDesign { Name = Clean(parts[1]), Background = parts[2], Surface = parts[3],
                 Text = parts[4], Accent = parts[5] };
-            if (parts[6].Length > 0) d.Accent2 = parts[6];
+            if (parts[6].Length > 0) design.Accent2 = parts[6];
             // Every colour must actually parse — anything else is a code to refuse.
-            foreach (var hex in new[] { d.Background, d.Surface, d.Text, d.Accent, d.Accent2 ?? "#000000" })
+            foreach (var hex in new[] { design.Background, design.Surface, design.Text, design.Accent, design.Accent2 ?? "#000000" })
                 if (ColorText.Parse(hex) is null) return null;
-            return d;
+            return design;
         }
         catch { return null; }
     }
