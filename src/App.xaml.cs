@@ -376,8 +376,8 @@ namespace Branetor
                 _openSegment = new PlaySegment { UniverseId = game.UniverseId, Start = DateTime.Now };
                 // The name may not be known yet at this point. OnGameJoinedAsync fills it in
                 // through NameLast and Rename once the details arrive.
-                ServerList.Remember(game.PlaceId, game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var gn) ? gn : null, game.JobId);
-                FpsHistory.SetGame(game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var fn) ? fn : null);
+                ServerList.Remember(game.PlaceId, game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var gameName) ? gameName : null, game.JobId);
+                FpsHistory.SetGame(game.UniverseId, GameNames.TryGetValue(game.UniverseId, out var fpsGameName) ? fpsGameName : null);
                 _ = OnGameJoinedAsync(game, tray, tracker);
             };
             var following = tracker.RunAsync(launchedAt, stop.Token);
@@ -442,8 +442,8 @@ namespace Branetor
                 if (launchedPid is { } sessionPid) _ = BackgroundSaver.RunAsync(sessionPid, stop.Token);
                 _ = AntiAfk.RunAsync(stop.Token);
                 if (launchedPid is { } overlayPid) _ = OverlaySession.RunAsync(overlayPid, () => tracker.Current?.ServerIp, stop.Token);
-                if (saved.OverlayEnabled && Hotkey.Parse(saved.OverlayHotkey) is { } oh)
-                    overlayHotkey = GlobalHotkey.TryRegister(oh, OverlaySession.Toggle);
+                if (saved.OverlayEnabled && Hotkey.Parse(saved.OverlayHotkey) is { } overlayChord)
+                    overlayHotkey = GlobalHotkey.TryRegister(overlayChord, OverlaySession.Toggle);
                 var record = await SessionMonitor.RunAsync(asked, launchedPid);
 
                 // A real game did run, and Roblox ended with an error code: a crash, not a normal quit.
