@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace Branetor.Settings
 {
     /// <summary>
-    /// A preset of the launcher's settings that can be saved and loaded.
+    /// The launcher's settings, saved to and loaded from settings.json.
     /// </summary>
     public sealed class AppSettings : INotifyPropertyChanged
     {
@@ -100,19 +100,19 @@ namespace Branetor.Settings
         private const int LatestRevision = 1;
 
         /// <summary>Applies default-changes added after a user's last launch.</summary>
-        private static void Upgrade(AppSettings s)
+        private static void Upgrade(AppSettings settings)
         {
             // A file saved by a newer revision also returns here, so its values are left
             // untouched.
-            if (s.SettingsRevision >= LatestRevision) return;
+            if (settings.SettingsRevision >= LatestRevision) return;
 
             // Each step checks the revision it was introduced at, so a user several revisions
             // behind runs every missed step in order.
-            if (s.SettingsRevision < 1)
-                s.ShowServerLocation = true;   // readout ships on; the flex toggle stays theirs
+            if (settings.SettingsRevision < 1)
+                settings.ShowServerLocation = true;   // readout ships on; the flex toggle stays theirs
 
             // Stamped before saving so the steps above never run again for this file.
-            s.SettingsRevision = LatestRevision;
+            settings.SettingsRevision = LatestRevision;
             // Save writes Current, not the argument, so this persists the upgrade only because
             // Load passes Current in.
             Save();
