@@ -26,7 +26,7 @@ public partial class SettingsPage : UserControl
         InitializeComponent();
 
         // Branetor Plus card and its section label go straight after the sign-in card.
-        if (SignedOutPanel.Parent is FrameworkElement step && step.Parent is FrameworkElement signInCard)
+        if (SignedOutPanel.Parent is FrameworkElement cardStack && cardStack.Parent is FrameworkElement signInCard)
         {
             // Both are inserted right after the sign-in card, so the label, added second, ends up
             // above the card.
@@ -199,7 +199,7 @@ public partial class SettingsPage : UserControl
         }
     }
 
-    private void OpenProfile_Click(object sender, RoutedEventArgs e)
+    private void OpenAvatarEditor_Click(object sender, RoutedEventArgs e)
     {
         if (_pending is null) return;
         try
@@ -213,7 +213,7 @@ public partial class SettingsPage : UserControl
         }
     }
 
-    private async void CheckBio_Click(object sender, RoutedEventArgs e)
+    private async void CheckAvatar_Click(object sender, RoutedEventArgs e)
     {
         if (_busy || _pending is null) return;
         _busy = true;
