@@ -348,11 +348,11 @@ public partial class SettingsPage : UserControl
         double hours = ThemeMaker.HoursPlayed;
         MakerButton.IsEnabled = unlocked;
         MakerLockText.Text = unlocked
-            ? (hours < 100 && ThemeMaker.EarlyAccess is { } tag ? tag + " early access" : "Unlocked")
+            ? (hours < ThemeMaker.HoursNeeded && ThemeMaker.EarlyAccess is { } tag ? tag + " early access" : "Unlocked")
             : "100 hours";
         MakerText.Text = unlocked
             ? "Make your own theme from scratch: background, cards, text and accent. Share it with a code, or paste a friend's."
-            : $"Make your own theme from scratch. Unlocks at 100 hours played in total (testers and beta users get it straight away): you're at {hours:0}h, {100 - hours:0}h to go.";
+            : $"Make your own theme from scratch. Unlocks at 100 hours played in total (testers and beta users get it straight away): you're at {hours:0}h, {ThemeMaker.HoursNeeded - hours:0}h to go.";
 
         MakerProgress.Visibility = unlocked ? Visibility.Collapsed : Visibility.Visible;
         // Unhook before hooking, so each refresh leaves exactly one handler and calls don't pile
@@ -368,7 +368,7 @@ public partial class SettingsPage : UserControl
     {
         // The fill is hours / 100, clamped to 0–1, with a 6-pixel minimum so it stays visible at
         // zero: 25 hours on a 200-pixel bar gives 50 pixels.
-        MakerProgressFill.Width = Math.Max(6, MakerProgress.ActualWidth * Math.Clamp(ThemeMaker.HoursPlayed / 100, 0, 1));
+        MakerProgressFill.Width = Math.Max(6, MakerProgress.ActualWidth * Math.Clamp(ThemeMaker.HoursPlayed / ThemeMaker.HoursNeeded, 0, 1));
     }
 
     private void ThemeMaker_Click(object sender, RoutedEventArgs e)
