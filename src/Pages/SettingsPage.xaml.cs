@@ -229,7 +229,7 @@ public partial class SettingsPage : UserControl
             // every 10 seconds before asking you to check again.
             for (int attempt = 1; attempt <= 13; attempt++)
             {
-                CheckText.Text = attempt == 1 ? "Checking…" : $"Checking… ({attempt}/{13})";
+                CheckText.Text = attempt == 1 ? "Checking…" : $"Checking… ({attempt}/13)";
                 var account = await RobloxAccount.CheckAsync(pending, ct);
                 if (account is not null)
                 {
