@@ -246,10 +246,10 @@ public partial class IntegrationsPage : UserControl
         var candidate = Hotkey.Parse(new Hotkey(mods, name).ToString());
         if (candidate is null)
         {
-            var pressed2 = new Hotkey(mods, name);
+            var rejected = new Hotkey(mods, name);
             // Uses the reason Hotkey.Problem gives when there is one, and a generic hint
             // otherwise.
-            ShowHotkeyNote(Hotkey.Problem(pressed2) ?? name + " can't be used as a clip key. Try a letter, number or F-key.");
+            ShowHotkeyNote(Hotkey.Problem(rejected) ?? name + " can't be used as a clip key. Try a letter, number or F-key.");
             return;
         }
         // The overlay's key is refused here as the overlay refuses the clip key, so one press
