@@ -308,8 +308,8 @@ namespace Branetor.Pages
 
             // Save this server, or join it.
             var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            // The star saves this server under the current game title; 0 is passed in the second
-            // argument as it stands.
+            // The star saves this server under the current game title; 0 goes in as the universe
+            // ID, which this page doesn't keep.
             actions.Children.Add(PlusUi.StarButton(_placeId, 0, GameTitle.Text, server.Id));
             actions.Children.Add(join);
             Grid.SetColumn(actions, 3);
