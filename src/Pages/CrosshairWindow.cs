@@ -21,7 +21,7 @@ public sealed class CrosshairWindow : Window
 {
     public bool TurnedOff { get; private set; }
 
-    private readonly CrosshairDesign _d;
+    private readonly CrosshairDesign _design;
 
     private readonly WrapPanel _shapes = new() { Margin = new Thickness(-3, 6, 0, 0) };
     private readonly WrapPanel _colors = new() { Margin = new Thickness(-3, 6, 0, 0) };
@@ -66,7 +66,7 @@ public sealed class CrosshairWindow : Window
     private readonly Button _turnOff = Ui.Ghost("Turn off");
     /// <summary>
     /// The constructor starts with this true so that setting the sliders, checkbox and hex box from
-    /// the design doesn't write back into _d while the window is still being built.
+    /// the design doesn't write back into _design while the window is still being built.
     /// </summary>
     private bool _loading = true;
 
@@ -79,7 +79,7 @@ public sealed class CrosshairWindow : Window
         Ui.Prepare(this, "Crosshair maker", 760);
 
         var cfg = AppSettings.Current;
-        _d = cfg.Crosshair?.Copy() ?? new CrosshairDesign();
+        _design = cfg.Crosshair?.Copy() ?? new CrosshairDesign();
 
         RenderOptions.SetBitmapScalingMode(_big, BitmapScalingMode.NearestNeighbor);
         RenderOptions.SetBitmapScalingMode(_actual, BitmapScalingMode.NearestNeighbor);
@@ -189,26 +189,26 @@ public sealed class CrosshairWindow : Window
         panel.Children.Add(buttons);
         Content = panel;
 
-        _size.Value = _d.Size;
-        _thickness.Value = _d.Thickness;
-        _gap.Value = _d.Gap;
-        _opacity.Value = _d.Opacity * 100;
-        _outline.IsChecked = _d.Outline;
-        _hex.Text = _d.Color;
+        _size.Value = _design.Size;
+        _thickness.Value = _design.Thickness;
+        _gap.Value = _design.Gap;
+        _opacity.Value = _design.Opacity * 100;
+        _outline.IsChecked = _design.Outline;
+        _hex.Text = _design.Color;
         foreach (var s in new[] { _size, _thickness, _gap, _opacity })
             s.ValueChanged += (_, _) => Changed();
         _outline.Click += (_, _) => Changed();
         _hex.TextChanged += (_, _) =>
         {
             // Typing is applied only once it forms a full six-digit hex colour. A half-typed value
-            // leaves the last good colour in _d, and Refresh never overwrites the box.
+            // leaves the last good colour in _design, and Refresh never overwrites the box.
             if (_loading) return;
-            var v = _hex.Text.Trim();
+            var text = _hex.Text.Trim();
             // A missing '#' is added, so "ff8800" is accepted and stored as "#FF8800".
-            if (!v.StartsWith('#')) v = "#" + v;
-            if (System.Text.RegularExpressions.Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$"))
+            if (!text.StartsWith('#')) text = "#" + text;
+            if (System.Text.RegularExpressions.Regex.IsMatch(text, "^#[0-9A-Fa-f]{6}$"))
             {
-                _d.Color = v.ToUpperInvariant();
+                _design.Color = text.ToUpperInvariant();
                 Refresh();
             }
         };
@@ -254,24 +254,24 @@ public sealed class CrosshairWindow : Window
     private void Show(CrosshairDesign design)
     {
         // Setting the slider values raises ValueChanged, which calls Changed. Without this flag,
-        // Changed would round and copy every slider into _d while only some have the new design's
+        // Changed would round and copy every slider into _design while only some have the new design's
         // values, mixing old and new.
         _loading = true;
-        // Each field is copied into the same _d instead of assigning a new object, because every
+        // Each field is copied into the same _design instead of assigning a new object, because every
         // handler reads and writes this one instance.
-        _d.Shape = design.Shape;
-        _d.Color = design.Color;
-        _d.Size = design.Size;
-        _d.Thickness = design.Thickness;
-        _d.Gap = design.Gap;
-        _d.Outline = design.Outline;
-        _d.Opacity = design.Opacity;
-        _size.Value = _d.Size;
-        _thickness.Value = _d.Thickness;
-        _gap.Value = _d.Gap;
-        _opacity.Value = _d.Opacity * 100;
-        _outline.IsChecked = _d.Outline;
-        _hex.Text = _d.Color;
+        _design.Shape = design.Shape;
+        _design.Color = design.Color;
+        _design.Size = design.Size;
+        _design.Thickness = design.Thickness;
+        _design.Gap = design.Gap;
+        _design.Outline = design.Outline;
+        _design.Opacity = design.Opacity;
+        _size.Value = _design.Size;
+        _thickness.Value = _design.Thickness;
+        _gap.Value = _design.Gap;
+        _opacity.Value = _design.Opacity * 100;
+        _outline.IsChecked = _design.Outline;
+        _hex.Text = _design.Color;
         _loading = false;
         Refresh();
     }
@@ -281,39 +281,39 @@ public sealed class CrosshairWindow : Window
         if (_loading) return;
         // Snapping already keeps the values whole, but rounding guards against an in-between value
         // getting into the saved design.
-        _d.Size = Math.Round(_size.Value);
-        _d.Thickness = Math.Round(_thickness.Value);
-        _d.Gap = Math.Round(_gap.Value);
+        _design.Size = Math.Round(_size.Value);
+        _design.Thickness = Math.Round(_thickness.Value);
+        _design.Gap = Math.Round(_gap.Value);
         // The slider works in percent (20 to 100) but the design stores a fraction. For example,
-        // 75 becomes 0.75, and line 252 multiplies by 100 to reverse it.
-        _d.Opacity = Math.Round(_opacity.Value) / 100.0;
-        _d.Outline = _outline.IsChecked == true;
+        // 75 becomes 0.75, and Show multiplies by 100 to reverse it.
+        _design.Opacity = Math.Round(_opacity.Value) / 100.0;
+        _design.Outline = _outline.IsChecked == true;
         Refresh();
     }
 
     private void Refresh()
     {
         // The chips and swatches are rebuilt on every refresh instead of toggled, so exactly one
-        // chip stays checked and one swatch stays outlined, matching _d.
+        // chip stays checked and one swatch stays outlined, matching _design.
         _shapes.Children.Clear();
         foreach (var (id, label) in Crosshair.Shapes)
         {
-            var chip = new CheckBox { Content = label, IsChecked = _d.Shape == id };
+            var chip = new CheckBox { Content = label, IsChecked = _design.Shape == id };
             chip.Style = (Style)FindResource("ChipToggle");
             chip.Margin = new Thickness(3);
-            chip.Click += (_, _) => { _d.Shape = id; Refresh(); };
+            chip.Click += (_, _) => { _design.Shape = id; Refresh(); };
             _shapes.Children.Add(chip);
         }
         // These shapes have no arms to space apart, so the gap slider is hidden. Its value stays
         // in the design.
-        _gapRow.Visibility = _d.Shape is "dot" or "ring" or "ring-dot" ? Visibility.Collapsed : Visibility.Visible;
+        _gapRow.Visibility = _design.Shape is "dot" or "ring" or "ring-dot" ? Visibility.Collapsed : Visibility.Visible;
 
         _colors.Children.Clear();
         foreach (var hex in Crosshair.Colors)
         {
             // Case is ignored so that a preset still shows as selected when the stored hex differs
             // only in letter case.
-            var selected = string.Equals(hex, _d.Color, StringComparison.OrdinalIgnoreCase);
+            var selected = string.Equals(hex, _design.Color, StringComparison.OrdinalIgnoreCase);
             var swatch = new Border
             {
                 Width = 30,
@@ -328,7 +328,7 @@ public sealed class CrosshairWindow : Window
                 selected ? "TextBrush" : "BorderBrush");
             swatch.MouseLeftButtonUp += (_, _) =>
             {
-                _d.Color = hex;
+                _design.Color = hex;
                 // The flag stops the hex box's TextChanged handler from parsing the text again and
                 // calling Refresh a second time while the swatch is already doing it.
                 _loading = true;
@@ -345,8 +345,8 @@ public sealed class CrosshairWindow : Window
             (Color)ColorConverter.ConvertFromString(scene.B), 90);
         // The same design is rendered at scale 4 into the 256-pixel preview and at scale 1 into
         // the 64-pixel actual-size image.
-        _big.Source = Crosshair.Render(_d, 4);
-        _actual.Source = Crosshair.Render(_d, 1);
+        _big.Source = Crosshair.Render(_design, 4);
+        _actual.Source = Crosshair.Render(_design, 1);
     }
 
     private void Save()
@@ -365,17 +365,17 @@ public sealed class CrosshairWindow : Window
             var t = Target;
             if (t.Universe is { } universe)
             {
-                // A per-game save gets its own copy of _d, so later edits in this window can't
+                // A per-game save gets its own copy of _design, so later edits in this window can't
                 // change what was stored.
                 GameCrosshairs.Save(new GameCrosshair
                 {
                     UniverseId = universe, PlaceId = t.Place, Name = t.Name,
-                    Design = _d.Copy(), ShiftLock = forLock, Cursor = forCursor
+                    Design = _design.Copy(), ShiftLock = forLock, Cursor = forCursor
                 });
             }
             else
             {
-                Crosshair.Install(_d, forLock, forCursor);
+                Crosshair.Install(_design, forLock, forCursor);
             }
             Achievements.Unlock("designer");
             DialogResult = true;
