@@ -259,9 +259,9 @@ public sealed class ClipTrimWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
 
-        var l = Ui.Label(label, 0);
-        l.VerticalAlignment = VerticalAlignment.Center;
-        row.Children.Add(l);
+        var name = Ui.Label(label, 0);
+        name.VerticalAlignment = VerticalAlignment.Center;
+        row.Children.Add(name);
         Grid.SetColumn(slider, 1);
         row.Children.Add(slider);
         value.HorizontalAlignment = HorizontalAlignment.Right;
