@@ -77,13 +77,12 @@ internal static class PlusUi
 
     public static Border Card(UIElement content, double top = 10)
     {
-        var b = new Border
+        return new Border
         {
             Style = (Style)Application.Current.Resources["Card"],
             Margin = new Thickness(0, top, 0, 0),
             Child = content,
         };
-        return b;
     }
 
     public static TextBlock Section(string text, double top = 28) => new()
