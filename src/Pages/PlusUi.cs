@@ -489,40 +489,40 @@ internal static class PlusUi
             all.Children.Add(detail);
             // At most eight rows are listed. sessions[0] being the newest depends on the order
             // FpsHistory.Load returns.
-            foreach (var e in sessions.Take(8))
+            foreach (var session in sessions.Take(8))
             {
                 var row = new Button { Style = (Style)Application.Current.Resources["GhostButton"],
                                        HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
                                        Margin = new Thickness(0, 6, 0, 0) };
-                var grid = new DockPanel();
-                var left = new TextBlock { Text = $"{e.Avg} avg  ·  {e.Low1} low", VerticalAlignment = VerticalAlignment.Center };
-                left.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-                DockPanel.SetDock(left, Dock.Right);
-                grid.Children.Add(left);
-                var name = new TextBlock { Text = $"{e.Game}  ·  {e.At:d MMM}" };
+                var content = new DockPanel();
+                var figures = new TextBlock { Text = $"{session.Avg} avg  ·  {session.Low1} low", VerticalAlignment = VerticalAlignment.Center };
+                figures.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
+                DockPanel.SetDock(figures, Dock.Right);
+                content.Children.Add(figures);
+                var name = new TextBlock { Text = $"{session.Game}  ·  {session.At:d MMM}" };
                 name.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
-                grid.Children.Add(name);
-                row.Content = grid;
+                content.Children.Add(name);
+                row.Content = content;
                 // Each row replaces the detail content in place rather than opening anything new.
-                row.Click += (_, _) => Show(e);
+                row.Click += (_, _) => Show(session);
                 all.Children.Add(row);
             }
 
-            void Show(FpsSession e)
+            void Show(FpsSession session)
             {
                 detail.Children.Clear();
                 var stats = new WrapPanel();
-                stats.Children.Add(Stat("Average", $"{e.Avg} FPS"));
-                stats.Children.Add(Stat("1% low", $"{e.Low1} FPS"));
-                stats.Children.Add(Stat("Best", $"{e.Max} FPS"));
+                stats.Children.Add(Stat("Average", $"{session.Avg} FPS"));
+                stats.Children.Add(Stat("1% low", $"{session.Low1} FPS"));
+                stats.Children.Add(Stat("Best", $"{session.Max} FPS"));
                 var right = new StackPanel { Margin = new Thickness(18, 0, 0, 0) };
-                right.Children.Add(Title(e.Game));
+                right.Children.Add(Title(session.Game));
                 // Whole minutes are found by integer division, so a session under 60 seconds shows
                 // "0 min".
-                right.Children.Add(Ui.Muted($"{e.At:d MMM, h:mm tt} · {e.Seconds / 60} min", 2));
+                right.Children.Add(Ui.Muted($"{session.At:d MMM, h:mm tt} · {session.Seconds / 60} min", 2));
                 stats.Children.Add(right);
                 detail.Children.Add(stats);
-                detail.Children.Add(Graph(e.Graph));
+                detail.Children.Add(Graph(session.Graph));
             }
         }
 
