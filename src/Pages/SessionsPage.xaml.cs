@@ -157,12 +157,13 @@ namespace Branetor.Pages
             ShareNote.Text = "";
         }
 
-        /// <summary>Opens the story version of last week.</summary>
+        /// <summary>Opens the Wrapped recap.</summary>
         private void Wrapped_Click(object sender, RoutedEventArgs e)
         {
-            // During the first seven days of the month, WrappedWindow gets 1; otherwise it gets 0.
-            var peek = DateTime.Now.Day <= 7;
-            new WrappedWindow(peek ? 1 : 0) { Owner = Window.GetWindow(this) }.ShowDialog();
+            // During the first seven days of the month, WrappedWindow opens on last month (1);
+            // otherwise on this month (0).
+            var lastMonth = DateTime.Now.Day <= 7;
+            new WrappedWindow(lastMonth ? 1 : 0) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
 
         /// <summary>Renders the live stats onto the branded card and offers it as a picture to save.</summary>
