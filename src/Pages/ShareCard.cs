@@ -131,7 +131,7 @@ public static class ShareCard
             }
             if (Showcase.Title() is { } title)
             {
-                header.Children.Add(Badge(FlexBadge.Title(title.Item1, null, 10.5, animate: false)));
+                header.Children.Add(Badge(FlexBadge.Title(title.Title, null, 10.5, animate: false)));
             }
         }
         left.Children.Add(header);
