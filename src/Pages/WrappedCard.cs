@@ -155,9 +155,9 @@ public static class WrappedCard
             {
                 roles.Children.Add(Spaced(FlexBadge.Role(badge, 11, animate: false)));
             }
-            if (Showcase.Title() is (var title, var titleBanner))
+            if (Showcase.Title() is (var title, var game))
             {
-                roles.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false)));
+                roles.Children.Add(Spaced(FlexBadge.Title(title, game, 11, animate: false)));
             }
             if (roles.Children.Count > 0) stack.Children.Add(roles);
         }
@@ -238,9 +238,9 @@ public static class WrappedCard
             earned.Children.Add(Text($"Earned this {(w.Period.IsYear ? "year" : "month")}", 12.5, "TextMutedBrush"));
 
             var row = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            foreach (var (title, titleBanner) in w.TitlesEarned.Take(3))
+            foreach (var (title, reason) in w.TitlesEarned.Take(3))
             {
-                row.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false), bottom: 6));
+                row.Children.Add(Spaced(FlexBadge.Title(title, reason, 11, animate: false), bottom: 6));
             }
             // The rarest achievements come first, limited to four, so the row shows the most
             // notable ones.
