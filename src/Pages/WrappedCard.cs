@@ -56,8 +56,8 @@ public static class WrappedCard
     private static Brush B(string key) =>
         Application.Current.Resources[key] is SolidColorBrush brush ? new SolidColorBrush(brush.Color) : Brushes.Gray;
 
-    private static FontFamily Ui => (FontFamily)Application.Current.Resources["UiFont"];
-    private static FontFamily Display => (FontFamily)Application.Current.Resources["DisplayFont"];
+    private static FontFamily UiFont => (FontFamily)Application.Current.Resources["UiFont"];
+    private static FontFamily DisplayFont => (FontFamily)Application.Current.Resources["DisplayFont"];
 
     private static TextBlock Text(string text, double size, string brush, bool bold = false, bool display = false) => new()
     {
@@ -65,7 +65,7 @@ public static class WrappedCard
         FontSize = size,
         Foreground = B(brush),
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-        FontFamily = display ? Display : Ui,
+        FontFamily = display ? DisplayFont : UiFont,
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
 
