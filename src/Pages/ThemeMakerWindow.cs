@@ -15,7 +15,7 @@ namespace Branetor.Pages;
 /// </summary>
 public sealed class ThemeMakerWindow : Window
 {
-    private readonly ThemeDesign _d;
+    private readonly ThemeDesign _design;
     private readonly TextBox _name;
     private readonly Dictionary<string, (TextBox box, Border swatch)> _colors = new();
     private readonly CheckBox _animate;
@@ -43,7 +43,7 @@ public sealed class ThemeMakerWindow : Window
 
         // Edit a copy of what the user already has, so opening this page and
         // closing it with the cross cannot quietly change their theme.
-        _d = AppSettings.Current.MadeTheme?.Copy() ?? FromCurrentTheme();
+        _design = AppSettings.Current.MadeTheme?.Copy() ?? FromCurrentTheme();
 
         _name = new TextBox { Margin = new Thickness(0, 6, 0, 0) };
 
@@ -77,7 +77,7 @@ public sealed class ThemeMakerWindow : Window
             var b = Ui.Ghost(id);
             b.Margin = new Thickness(3);
             b.Padding = new Thickness(12, 5, 12, 6);
-            // A copy is loaded, although Load copies field by field into _d anyway, so the shared
+            // A copy is loaded, although Load copies field by field into _design anyway, so the shared
             // preset in Starts is never the object being edited.
             b.Click += (_, _) => { Load(design.Copy()); _note.Text = ""; };
             starts.Children.Add(b);
@@ -96,10 +96,10 @@ public sealed class ThemeMakerWindow : Window
             // Unticking clears Accent2 so the saved theme has no second accent. Ticking keeps any
             // earlier second accent and falls back to the same default colour that Load shows in
             // the hidden row.
-            _d.Accent2 = _animate.IsChecked == true ? (_d.Accent2 ?? "#5EF2FF") : null;
+            _design.Accent2 = _animate.IsChecked == true ? (_design.Accent2 ?? "#5EF2FF") : null;
             // Load is used rather than a plain Preview so the row's visibility and the box text
             // follow the new Accent2.
-            Load(_d);
+            Load(_design);
         };
         controls.Children.Add(_animate);
         _accent2Row = ColorRow("Accent2", "Second accent", "The accent glides to this and back");
@@ -152,11 +152,11 @@ public sealed class ThemeMakerWindow : Window
 
         // Name edits update the design and the preview, but not while Load is setting the box
         // itself.
-        _name.TextChanged += (_, _) => { if (!_loading) { _d.Name = _name.Text; Preview(); } };
+        _name.TextChanged += (_, _) => { if (!_loading) { _design.Name = _name.Text; Preview(); } };
 
         // Fills every box, swatch and the preview from the starting design. This must run after
         // every ColorRow has been added, since Set looks each key up in _colors.
-        Load(_d);
+        Load(_design);
     }
 
     /// <summary>Today's look, so the maker opens on something true to the app rather than blank.</summary>
@@ -197,11 +197,11 @@ public sealed class ThemeMakerWindow : Window
             var hex = ColorText.ToHex(rgb.r, rgb.g, rgb.b);
             switch (key)
             {
-                case "Background": _d.Background = hex; break;
-                case "Surface": _d.Surface = hex; break;
-                case "Text": _d.Text = hex; break;
-                case "Accent": _d.Accent = hex; break;
-                case "Accent2": _d.Accent2 = hex; break;
+                case "Background": _design.Background = hex; break;
+                case "Surface": _design.Surface = hex; break;
+                case "Text": _design.Text = hex; break;
+                case "Accent": _design.Accent = hex; break;
+                case "Accent2": _design.Accent2 = hex; break;
             }
             // The swatch only changes here and in Load, so it always shows the last colour that
             // parsed, not the raw text.
@@ -230,39 +230,39 @@ public sealed class ThemeMakerWindow : Window
     private void Load(ThemeDesign design)
     {
         // Set for the whole refill so the TextChanged handlers on the name and colour boxes return
-        // early and do not write half-loaded values back into _d or call Preview once per field.
+        // early and do not write half-loaded values back into _design or call Preview once per field.
         _loading = true;
-        // The second-accent checkbox calls Load(_d) to refresh the rows, and copying a design onto
+        // The second-accent checkbox calls Load(_design) to refresh the rows, and copying a design onto
         // itself would be wasted work, so that case skips straight to updating the controls.
-        if (!ReferenceEquals(design, _d))
+        if (!ReferenceEquals(design, _design))
         {
             // Copy field by field rather than swapping the object out, since
             // the colour rows write into this one.
-            _d.Name = design.Name;
-            _d.Background = design.Background;
-            _d.Surface = design.Surface;
-            _d.Text = design.Text;
-            _d.Accent = design.Accent;
-            _d.Accent2 = design.Accent2;
+            _design.Name = design.Name;
+            _design.Background = design.Background;
+            _design.Surface = design.Surface;
+            _design.Text = design.Text;
+            _design.Accent = design.Accent;
+            _design.Accent2 = design.Accent2;
         }
-        _name.Text = _d.Name;
+        _name.Text = _design.Name;
         void Set(string key, string hex)
         {
             var (box, swatch) = _colors[key];
             box.Text = hex;
             if (ColorText.Parse(hex) is { } rgb) swatch.Background = Ui.Hex(ColorText.ToHex(rgb.r, rgb.g, rgb.b));
         }
-        Set("Background", _d.Background);
-        Set("Surface", _d.Surface);
-        Set("Text", _d.Text);
-        Set("Accent", _d.Accent);
+        Set("Background", _design.Background);
+        Set("Surface", _design.Surface);
+        Set("Text", _design.Text);
+        Set("Accent", _design.Accent);
         // The second-accent box always shows a colour, even when the theme has none, so ticking
         // the checkbox later reveals a row that is already filled in.
-        Set("Accent2", _d.Accent2 ?? "#5EF2FF");
+        Set("Accent2", _design.Accent2 ?? "#5EF2FF");
         // The checkbox and the row's visibility both follow whether Accent2 is null, so the
         // checkbox state and the design cannot disagree after a preset or a code is loaded.
-        _animate.IsChecked = _d.Accent2 != null;
-        _accent2Row.Visibility = _d.Accent2 != null ? Visibility.Visible : Visibility.Collapsed;
+        _animate.IsChecked = _design.Accent2 != null;
+        _accent2Row.Visibility = _design.Accent2 != null ? Visibility.Visible : Visibility.Collapsed;
         // Cleared before Preview so later typing is handled again; nothing between here and the
         // set above throws on the paths shown, which keeps the flag from sticking on.
         _loading = false;
@@ -273,19 +273,19 @@ public sealed class ThemeMakerWindow : Window
     /// <summary>A small scene drawn in a theme, so what is made can be seen before it is used.</summary>
     private void Preview()
     {
-        static Brush B(Color h) => new SolidColorBrush(h);
-        // The preview is rebuilt in full from _d on every change, so it is the only place where
+        static Brush B(Color color) => new SolidColorBrush(color);
+        // The preview is rebuilt in full from _design on every change, so it is the only place where
         // the derived colours, such as the border, muted text and text on the accent, are seen
         // before saving.
-        var t = ThemeMaker.Build(_d);
+        var t = ThemeMaker.Build(_design);
         _preview.Background = B(t.Background);
         _preview.BorderBrush = B(t.Border);
         _preview.BorderThickness = new Thickness(1);
-        var accent2 = t.AccentCycle;
+        var accentCycle = t.AccentCycle;
         // With two or more accent colours, the button and the toggle show the first two as a
         // horizontal gradient, hinting at the glide; otherwise they use the plain accent.
-        Brush accentFill = accent2 is { Length: > 1 }
-            ? new LinearGradientBrush(accent2[0], accent2[1], 0)
+        Brush accentFill = accentCycle is { Length: > 1 }
+            ? new LinearGradientBrush(accentCycle[0], accentCycle[1], 0)
             : B(t.Accent);
 
         var stack = new StackPanel();
@@ -319,7 +319,7 @@ public sealed class ThemeMakerWindow : Window
     {
         // The code is always made from the current design, so any text in the box, including a
         // friend's pasted code, is replaced.
-        _code.Text = ThemeMaker.ToCode(_d);
+        _code.Text = ThemeMaker.ToCode(_design);
         try
         {
             Clipboard.SetText(_code.Text);
@@ -351,7 +351,7 @@ public sealed class ThemeMakerWindow : Window
     private void Save()
     {
         // A copy goes in, so later edits here don't touch the saved theme.
-        AppSettings.Current.MadeTheme = _d.Copy();
+        AppSettings.Current.MadeTheme = _design.Copy();
         // The dialog is only marked as accepted once saving has been called; Cancel or the cross
         // leaves MadeTheme as it was.
         AppSettings.Save();
