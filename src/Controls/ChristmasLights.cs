@@ -37,12 +37,12 @@ public sealed class ChristmasLights : FestiveDecor
 
         // There are at least three bulbs, and otherwise about one per 90 px. For example, a width
         // of 1000 gives 11 bulbs, 90.9 px apart.
-        var strings = Math.Max(3, (int)(width / 90));
-        var step = width / strings;
+        var bulbCount = Math.Max(3, (int)(width / 90));
+        var step = width / bulbCount;
 
         // The wire: one continuous curve, sagging gently between bulbs.
         var figure = new PathFigure { StartPoint = new Point(0, 6) };
-        for (var i = 0; i < strings; i++)
+        for (var i = 0; i < bulbCount; i++)
             figure.Segments.Add(new QuadraticBezierSegment(new Point(step * (i + 0.5), 34), new Point(step * (i + 1), 6), true));
         var wire = new Path
         {
@@ -55,7 +55,7 @@ public sealed class ChristmasLights : FestiveDecor
         wire.SetResourceReference(Shape.StrokeProperty, "BorderBrush");
         _canvas.Children.Add(wire);
 
-        for (var i = 0; i < strings; i++)
+        for (var i = 0; i < bulbCount; i++)
         {
             // Colours cycle in array order, so neighbouring bulbs differ whenever there are at
             // least two colours.
@@ -64,10 +64,10 @@ public sealed class ChristmasLights : FestiveDecor
             Canvas.SetLeft(bulb, step * (i + 0.5));
             Canvas.SetTop(bulb, 20);   // hanging off the curve
 
-            var glass = new Ellipse { Width = 22, Height = 26, Fill = colour, Opacity = 0.22 };
+            var halo = new Ellipse { Width = 22, Height = 26, Fill = colour, Opacity = 0.22 };
             // Offsets are half the sizes, which centres halo, socket and bulb on the bulb's x.
-            Canvas.SetLeft(glass, -11);
-            Canvas.SetTop(glass, -6);
+            Canvas.SetLeft(halo, -11);
+            Canvas.SetTop(halo, -6);
             var socket = new Rectangle { Width = 5, Height = 5, RadiusX = 1, RadiusY = 1, Fill = Hex("#6B7D72") };
             Canvas.SetLeft(socket, -2.5);
             Canvas.SetTop(socket, -3);
@@ -75,7 +75,7 @@ public sealed class ChristmasLights : FestiveDecor
             Canvas.SetLeft(lit, -4.5);
             Canvas.SetTop(lit, 0);
 
-            bulb.Children.Add(glass);
+            bulb.Children.Add(halo);
             bulb.Children.Add(socket);
             bulb.Children.Add(lit);
             _canvas.Children.Add(bulb);
@@ -87,7 +87,7 @@ public sealed class ChristmasLights : FestiveDecor
             var period = TimeSpan.FromSeconds(0.9 + _random.NextDouble() * 1.4);
             // Halo and bulb share one period but get separate start offsets, so halo and core
             // drift out of phase.
-            glass.BeginAnimation(OpacityProperty, new DoubleAnimation(0.08, 0.45, period)
+            halo.BeginAnimation(OpacityProperty, new DoubleAnimation(0.08, 0.45, period)
             {
                 AutoReverse    = true,
                 RepeatBehavior = RepeatBehavior.Forever,
