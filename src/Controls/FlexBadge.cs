@@ -260,7 +260,7 @@ public static class FlexBadge
     {
         if (title == null) return null;
         var colors = title.Colors.Select(Parse).ToArray();
-        return title.Special ? Gradient(colors, 255) : (System.Windows.Media.Brush)Frozen(new SolidColorBrush(colors[0]));
+        return title.Special ? Gradient(colors, 255) : Frozen(new SolidColorBrush(colors[0]));
     }
 
     private static Border Pill(UIElement content, double size, System.Windows.Media.Brush background,
@@ -268,7 +268,7 @@ public static class FlexBadge
     {
         // The child is a Grid so AddShimmer can layer an overlay above the content in the same
         // cell.
-        var pill = new Border
+        return new Border
         {
             Child = new Grid { Children = { content } },
             Background = background,
@@ -280,7 +280,6 @@ public static class FlexBadge
             VerticalAlignment = VerticalAlignment.Center,
             SnapsToDevicePixels = true,
         };
-        return pill;
     }
 
     /// <summary>
