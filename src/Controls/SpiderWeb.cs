@@ -10,7 +10,7 @@ namespace Branetor.Controls;
 /// set Mirror for the opposite corner and ShowSpider=False for a bare web.</summary>
 public sealed class SpiderWeb : SpookyDecor
 {
-    // Radial silk: 6 straight spokes from apex, sticky spiral rings between them,
+    // Radial silk: 7 straight spokes from apex, sticky spiral rings between them,
     // and a deliberate GAP before the rim so the web reads as detached.
     private const string Web = "M 240,0 L 240.0,236.0 M 240,0 L 178.9,228.0 M 240,0 L 122.0,204.4 M 240,0 " +
                                "L 73.1,166.9 M 240,0 L 35.6,118.0 M 240,0 L 12.0,61.1 M 240,0 L 4.0,0.0 " +
