@@ -56,8 +56,8 @@ public static class WrappedCard
     private static Brush B(string key) =>
         Application.Current.Resources[key] is SolidColorBrush brush ? new SolidColorBrush(brush.Color) : Brushes.Gray;
 
-    private static FontFamily Ui => (FontFamily)Application.Current.Resources["UiFont"];
-    private static FontFamily Display => (FontFamily)Application.Current.Resources["DisplayFont"];
+    private static FontFamily UiFont => (FontFamily)Application.Current.Resources["UiFont"];
+    private static FontFamily DisplayFont => (FontFamily)Application.Current.Resources["DisplayFont"];
 
     private static TextBlock Text(string text, double size, string brush, bool bold = false, bool display = false) => new()
     {
@@ -65,7 +65,7 @@ public static class WrappedCard
         FontSize = size,
         Foreground = B(brush),
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-        FontFamily = display ? Display : Ui,
+        FontFamily = display ? DisplayFont : UiFont,
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
 
@@ -155,9 +155,9 @@ public static class WrappedCard
             {
                 roles.Children.Add(Spaced(FlexBadge.Role(badge, 11, animate: false)));
             }
-            if (Showcase.Title() is (var title, var titleBanner))
+            if (Showcase.Title() is (var title, var game))
             {
-                roles.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false)));
+                roles.Children.Add(Spaced(FlexBadge.Title(title, game, 11, animate: false)));
             }
             if (roles.Children.Count > 0) stack.Children.Add(roles);
         }
@@ -238,9 +238,9 @@ public static class WrappedCard
             earned.Children.Add(Text($"Earned this {(w.Period.IsYear ? "year" : "month")}", 12.5, "TextMutedBrush"));
 
             var row = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            foreach (var (title, titleBanner) in w.TitlesEarned.Take(3))
+            foreach (var (title, reason) in w.TitlesEarned.Take(3))
             {
-                row.Children.Add(Spaced(FlexBadge.Title(title, titleBanner, 11, animate: false), bottom: 6));
+                row.Children.Add(Spaced(FlexBadge.Title(title, reason, 11, animate: false), bottom: 6));
             }
             // The rarest achievements come first, limited to four, so the row shows the most
             // notable ones.
