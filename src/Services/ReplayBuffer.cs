@@ -318,11 +318,11 @@ public sealed class ReplayBuffer : IAsyncDisposable
                 File.Copy(files[i], dest);
                 list.Add(dest);
             }
-            var write = Path.Combine(work, "list.txt");
+            var listFile = Path.Combine(work, "list.txt");
             // The concat list quotes each path in single quotes, so every ' inside a path becomes
             // '\'' to close, escape and reopen the quote.
-            await File.WriteAllLinesAsync(write, list.Select(c => $"file '{c.Replace("'", @"'\''")}'"), ct);
-            var code = await RecorderProcess.RunAsync(ffmpeg, ClipArgs.Stitch(write, output), TimeSpan.FromSeconds(30), ct, false);
+            await File.WriteAllLinesAsync(listFile, list.Select(c => $"file '{c.Replace("'", @"'\''")}'"), ct);
+            var code = await RecorderProcess.RunAsync(ffmpeg, ClipArgs.Stitch(listFile, output), TimeSpan.FromSeconds(30), ct, false);
             // Exit code 0 alone isn't trusted; the output file has to exist as well.
             return code == 0 && File.Exists(output) ? output : null;
         }
