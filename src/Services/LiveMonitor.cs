@@ -60,8 +60,8 @@ public sealed class LiveMonitor : IDisposable
 
             // The baseline is replaced, not merged, so ids of exited processes do not linger.
             _lastCpu.Clear();
-            foreach (var (pid, ms) in cpuSeenNow)
-                _lastCpu[pid] = ms;
+            foreach (var (pid, cpuTime) in cpuSeenNow)
+                _lastCpu[pid] = cpuTime;
             _lastSample = now;
 
             double? gpu = _gpu?.UsageFor(cpuSeenNow.Keys.ToHashSet());
@@ -144,7 +144,7 @@ public sealed class LiveMonitor : IDisposable
 
             // Itemised per engine. The engine's own name is the suffix —
             // 3D, Compute, VideoDecode — and usage is summed per engine type.
-            var best = new Dictionary<string, double>();
+            var usageByEngine = new Dictionary<string, double>();
             nint buf = Marshal.AllocHGlobal((int)size);
             try
             {
@@ -163,7 +163,7 @@ public sealed class LiveMonitor : IDisposable
                     if (!TryPid(name, out int pid) || !pids.Contains(pid)) continue;
                     int k = name.IndexOf("engtype_", StringComparison.Ordinal);
                     string engine = k < 0 ? "other" : name[(k + 8)..];
-                    best[engine] = best.GetValueOrDefault(engine) + value;
+                    usageByEngine[engine] = usageByEngine.GetValueOrDefault(engine) + value;
                 }
             }
             finally
@@ -172,7 +172,7 @@ public sealed class LiveMonitor : IDisposable
             }
             // Engines of one type are summed, then the busiest type reported; no matching instance
             // reads as zero, not null.
-            return best.Count == 0 ? 0 : Math.Min(100, best.Values.Max());
+            return usageByEngine.Count == 0 ? 0 : Math.Min(100, usageByEngine.Values.Max());
         }
 
         /// <summary>"pid_1234_luid_…_engtype_3D"</summary>
