@@ -210,23 +210,23 @@ namespace Branetor.Services
 
         public static string DescribeBoosts(AppSettings s)
         {
-            var b = new List<string>();
-            if (s.RobloxGraphicsQuality == 0) b.Add("Quality auto");
-            else if (s.RobloxGraphicsQuality > 0) b.Add($"Quality {s.RobloxGraphicsQuality}");
+            var boosts = new List<string>();
+            if (s.RobloxGraphicsQuality == 0) boosts.Add("Quality auto");
+            else if (s.RobloxGraphicsQuality > 0) boosts.Add($"Quality {s.RobloxGraphicsQuality}");
             // 9999 or more is shown as uncapped; zero or less names no cap.
-            if (s.RobloxFpsCap >= 9999) b.Add("Uncapped");
-            else if (s.RobloxFpsCap > 0) b.Add($"{s.RobloxFpsCap} FPS cap");
-            if (s.NoTextures) b.Add("No textures");
-            if (s.GreySky) b.Add("Grey sky");
-            if (s.MaxPowerPlan) b.Add("Max power");
-            if (s.HighProcessPriority) b.Add("High priority");
-            if (s.CalmBackgroundApps) b.Add("Calm apps");
-            if (s.NoPowerThrottling) b.Add("No throttling");
-            if (s.DisableTransparency) b.Add("No transparency");
-            if (s.EnableGameMode) b.Add("Game Mode");
-            if (s.DisableGameDvr) b.Add("No recording");
-            if (s.UseHighPerformanceGpu) b.Add("Fast GPU");
-            return b.Count > 0 ? string.Join(" · ", b) : "No boosts";
+            if (s.RobloxFpsCap >= 9999) boosts.Add("Uncapped");
+            else if (s.RobloxFpsCap > 0) boosts.Add($"{s.RobloxFpsCap} FPS cap");
+            if (s.NoTextures) boosts.Add("No textures");
+            if (s.GreySky) boosts.Add("Grey sky");
+            if (s.MaxPowerPlan) boosts.Add("Max power");
+            if (s.HighProcessPriority) boosts.Add("High priority");
+            if (s.CalmBackgroundApps) boosts.Add("Calm apps");
+            if (s.NoPowerThrottling) boosts.Add("No throttling");
+            if (s.DisableTransparency) boosts.Add("No transparency");
+            if (s.EnableGameMode) boosts.Add("Game Mode");
+            if (s.DisableGameDvr) boosts.Add("No recording");
+            if (s.UseHighPerformanceGpu) boosts.Add("Fast GPU");
+            return boosts.Count > 0 ? string.Join(" · ", boosts) : "No boosts";
         }
 
         // ---- games from Roblox's own logs ----
