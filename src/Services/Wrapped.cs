@@ -94,11 +94,11 @@ public static class Wrapped
         {
             var priorTime = before.Where(s => s.UniverseId == game.Key).Sum(s => s.Minutes);
             var total = priorTime + game.Sum(s => s.Minutes);
-            var before2 = Titles.For(priorTime);
+            var priorTitle = Titles.For(priorTime);
             var after = Titles.For(total);
             // A title is reported only when the total crosses into a different tier during this
             // period. A tier already held from earlier play is skipped.
-            if (after is not null && after != before2)
+            if (after is not null && after != priorTitle)
                 titlesEarned.Add((after, game.Last().Name));
         }
 
