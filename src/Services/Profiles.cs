@@ -30,7 +30,7 @@ public static class Profiles
         // base profile first: if that fails, nothing else means anything
         using var user = await GetJsonAsync($"https://users.roblox.com/v1/users/{id}", ct)
                          ?? throw new InvalidOperationException("Roblox couldn't find that player.");
-        var u = user!.RootElement;
+        var u = user.RootElement;
         // GetProperty throws if "name" is absent, failing the whole lookup; only a JSON null falls
         // back to "User {id}".
         var username = u.GetProperty("name").GetString() ?? $"User {id}";
