@@ -89,7 +89,7 @@ public static class Wrapped
         };
 
         // Titles earned by hitting a new milestone this period.
-        var titlesEarned = new List<(PlayTitle, string)>();
+        var titlesEarned = new List<(PlayTitle Title, string Reason)>();
         foreach (var game in inPeriod.GroupBy(s => s.UniverseId))
         {
             var priorTime = before.Where(s => s.UniverseId == game.Key).Sum(s => s.Minutes);
@@ -120,7 +120,7 @@ public static class Wrapped
                 : inPeriod.GroupBy(s => s.Start.DayOfWeek).OrderByDescending(g => g.Sum(s => s.Minutes)).First().Key,
             Vibe = vibe,
             VibeLine = vibeLine,
-            TitlesEarned = titlesEarned.OrderByDescending(t => t.Item1.Hours).ToList(),
+            TitlesEarned = titlesEarned.OrderByDescending(t => t.Title.Hours).ToList(),
             AchievementsUnlocked = Achievements.UnlockedBetween(period.From, period.To)
         };
     }
